@@ -374,9 +374,9 @@ namespace Agilent.ModularInstruments.Core.DspLib
             }
         }
         /// <summary>
-        /// nn is the number of complex points, which means data holds 2*nn interleaved doubles. The
-        /// forward transform is scaled by nn and the inverse is not, so a forward then inverse pass
-        /// returns the input.
+        /// nn is the number of complex points, which means data holds 2*nn interleaved doubles.
+        /// Neither direction is normalised (the library divides the forward pass by nn and
+        /// Inplace_Scale(nn) undoes it), so a forward then inverse pass returns nn times the input.
         /// </summary>
         public static void fft(double[] data, int nn, int isign)
         {
@@ -1490,8 +1490,8 @@ namespace Agilent.ModularInstruments.Core.DspLib
                 dv=1.0/(sb*rc - sc*rb);
 		        delb = ( r*sc - s*rc)*dv;
 		        delc = (-r*sb + s*rb)*dv; 
-		        b = b+delb*dv;
-		        c = c+delc*dv;
+		        b = b+delb;
+		        c = c+delc;
 
 		        if ((Math.Abs(delb) <= eps*Math.Abs(b) || Math.Abs(b) < 1e-6) && 
 			        (Math.Abs(delc) <= eps*Math.Abs(c) || Math.Abs(c) < 1e-6))
