@@ -134,7 +134,7 @@ namespace Core.Tests
             Filt.Comp[] net = Filt.LadderSynth(ef, pf, 50, 0.5, ref top, ref zsel, ref rsel, 0, 1, 0, new double[8]);
             Poly[] tf = Filt.XferFn(net, 1, 1);
             // The network's pole is the requested one, at s = -1.
-            Assert.Equal(-tf[1].Coef[0] / tf[1].Coef[1], -1.0, 9);
+            Assert.Equal(-1.0, -tf[1].Coef[0] / tf[1].Coef[1], 9);
             double[] mag = Filt.MagResp(ef, pf, 0, 0, 0, 1, 2);
             Assert.Equal(-10 * Math.Log10(2), mag[1], 9);
         }

@@ -1,22 +1,26 @@
 /*
- * Wraps the Win32 high-resolution performance counter for CodeTimer. TimeBaseCount reads the
+ * Wraps the high-resolution performance counter (Stopwatch) for CodeTimer. TimeBaseCount reads the
  * counter on every call. TimeBaseFreq asks for the counter frequency, in counts per second, only
  * on first use and returns the cached value afterwards; dividing a difference of two counts by it
  * gives seconds.
  */
-using System.Runtime.InteropServices;
+using System.Diagnostics;
 
 namespace Agilent.ModularInstruments.Core.Utility.CodeTiming
 {
     public static class TimeBase
     {
-        // Win32 P/Invoke signature
-        [DllImport("Kernel32.dll", EntryPoint = "QueryPerformanceCounter")]
-        private static extern bool QueryPerformanceCounter(out long lpPerformanceCount);
- 
-        // Win32 P/Invoke signature
-        [DllImport("Kernel32.dll", EntryPoint = "QueryPerformanceFrequency")]
-        private static extern bool QueryPerformanceFrequency(out long lpFrequency); 
+        private static bool QueryPerformanceCounter(out long lpPerformanceCount)
+        {
+            lpPerformanceCount = Stopwatch.GetTimestamp();
+            return true;
+        }
+
+        private static bool QueryPerformanceFrequency(out long lpFrequency)
+        {
+            lpFrequency = Stopwatch.Frequency;
+            return true;
+        }
 
         public static long TimeBaseCount
         {

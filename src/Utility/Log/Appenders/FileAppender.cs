@@ -28,7 +28,7 @@ namespace Agilent.ModularInstruments.Core.Utility.Log.Appenders
             // stops initialization before the file is opened.
             ImmediateFlush = bool.Parse(immediateFlush);
 
-            FileName = properties.Get("FileName") ?? Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\" + "logger.log";
+            FileName = properties.Get("FileName") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "logger.log");
             
             var appendFile = properties.Get("Append") ?? "true";
             AppendFile = bool.Parse(appendFile);

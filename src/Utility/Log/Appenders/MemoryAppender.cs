@@ -33,7 +33,7 @@ namespace Agilent.ModularInstruments.Core.Utility.Log.Appenders
         {
             base.Initialize(properties);
 
-            SetProperty(FILE_NAME, properties.Get(FILE_NAME) ?? Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\" + "cachedlogger");
+            SetProperty(FILE_NAME, properties.Get(FILE_NAME) ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "cachedlogger"));
             SetProperty(APPEND, properties.Get(APPEND) ?? "false");
             SetProperty(LENGTH, properties.Get(LENGTH) ?? "100000");
 

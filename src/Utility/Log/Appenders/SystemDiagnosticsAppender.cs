@@ -21,6 +21,9 @@ namespace Agilent.ModularInstruments.Core.Utility.Log.Appenders
 
         public override void Append(LoggingEvent logEvent)
         {
+            System.Diagnostics.Trace.Write(RenderLoggingEvent(logEvent));
+            if (ImmediateFlush)
+                System.Diagnostics.Trace.Flush();
         }
 
         public override void SetProperty(string name, string value)

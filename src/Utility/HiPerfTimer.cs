@@ -1,0 +1,56 @@
+/*
+ * Time stamps and elapsed times on the high-resolution Stopwatch counter, in seconds unless the
+ * name says otherwise.
+ */
+using System.Diagnostics;
+
+namespace Agilent.ModularInstruments.Core.Utility
+{
+    public static class HiPerfTimer
+    {
+        private static long mMark = Stopwatch.GetTimestamp();
+
+        public static long TimeStamp
+        {
+            get { return Stopwatch.GetTimestamp(); }
+        }
+
+        public static double ElapsedTime(long start, long stop)
+        {
+            return (double)(stop - start) / Stopwatch.Frequency;
+        }
+
+        public static double ElapsedTime(long start)
+        {
+            return ElapsedTime(start, TimeStamp);
+        }
+
+        /// <summary>
+        /// Marks the time that the parameterless ElapsedTime measures from.
+        /// </summary>
+        public static void MarkTime()
+        {
+            mMark = TimeStamp;
+        }
+
+        public static double ElapsedTime()
+        {
+            return ElapsedTime(mMark);
+        }
+
+        public static double ElapsedTime_mS(long start, long stop)
+        {
+            return ElapsedTime(start, stop) * 1000.0;
+        }
+
+        public static bool ElaspedTimeHasOccurred(long start, double seconds)
+        {
+            return ElapsedTime(start) >= seconds;
+        }
+
+        public static void BusyWait(double seconds)
+        {
+            Timer.SpinDelay(seconds);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Agilent.ModularInstruments.Core.Utility
+{
+    public interface IApiSession
+    {
+        IErrorLog ErrorLog { get; }
+    }
+}

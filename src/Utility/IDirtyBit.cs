@@ -1,0 +1,7 @@
+namespace Agilent.ModularInstruments.Core.Utility
+{
+    public interface IDirtyBit
+    {
+        bool IsDirty { get; set; }
+    }
+}

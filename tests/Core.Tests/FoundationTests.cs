@@ -1,0 +1,276 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Agilent.ModularInstruments.Common.IO;
+using Agilent.ModularInstruments.Core.License;
+using Agilent.ModularInstruments.Core.Module;
+using Agilent.ModularInstruments.Core.Register;
+using Agilent.ModularInstruments.Core.Secure;
+using Agilent.ModularInstruments.Core.SelfTest;
+using Agilent.ModularInstruments.Core.Utility;
+using Agilent.ModularInstruments.Core.Utility.CodeTiming;
+using Agilent.ModularInstruments.Core.Utility.Log;
+using Xunit;
+
+namespace Core.Tests
+{
+    public class LoggingTests
+    {
+        [Fact]
+        public void RootLoggerCachesEventsAndFlushWritesThemThroughRegLayout()
+        {
+            ILogger root = LogManager.RootLogger;
+            string prefix = Path.Combine(Path.GetTempPath(), "root" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                root.LoggingLevel = LogLevel.Finest;
+                root.LogAppend(new LoggingEvent(LogLevel.Info, "hello {0}", 42));
+                root.LogAppend(new LoggingEvent(LogLevel.Fine, "second"));
+                root.Flush(prefix);
+            }
+            finally
+            {
+                root.LoggingLevel = LogLevel.Off;
+            }
+            string file = Directory.GetFiles(Path.GetDirectoryName(prefix), Path.GetFileName(prefix) + "*.txt").Single();
+            string[] lines = File.ReadAllLines(file);
+            File.Delete(file);
+            Assert.Contains(lines, l => l.StartsWith("[Info] - ") && l.EndsWith(" hello 42") && l.Contains(" s "));
+            Assert.Contains(lines, l => l.StartsWith("[Fine] - ") && l.EndsWith(" second"));
+        }
+
+        [Fact]
+        public void CreateLoggersBuildsFileLoggerThatWritesWithSimpleLayoutAndFiltersByLevel()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "cfg" + Guid.NewGuid().ToString("N") + ".log");
+            string name = "test-" + Guid.NewGuid().ToString("N");
+            string config =
+                "# test configuration\n" +
+                "Layout;Name=simple;Class=Agilent.ModularInstruments.Core.Utility.Log.Layouts.SimpleLayout\n" +
+                "Appender;Name=" + name + "-file;Class=Agilent.ModularInstruments.Core.Utility.Log.Appenders.FileAppender;Layout=simple;FileName=" + file + ";Append=false\n" +
+                "Logger;Name=" + name + ";Level=Warning;Appender=" + name + "-file\n";
+            LoggerFactory.CreateLoggers(new StringReader(config));
+            ILogger logger = LogManager.GetLogger(name);
+            Assert.NotSame(LogManager.RootLogger, logger);
+
+            logger.LogAppend(new LoggingEvent(LogLevel.Error, "disk {0} failed", "B"));
+            logger.LogAppend(new LoggingEvent(LogLevel.Info, "dropped"));
+            Assert.False(logger.IsLoggingEnabledFor(LogLevel.Debug));
+            Assert.True(logger.IsLoggingEnabledFor(LogLevel.Fatal));
+
+            string text;
+            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+                text = reader.ReadToEnd();
+            Assert.Equal("[Error] - disk B failed" + Environment.NewLine, text);
+        }
+    }
+
+    public class RegisterTests
+    {
+        private enum TestBF
+        {
+            Low,
+            High
+        }
+
+        [Fact]
+        public void Reg32WriteReachesMemoryAndReadsBack()
+        {
+            using (var sim = new Sim())
+            {
+                var reg = new Reg32("Test_Threshold", 0x20, null, RegType.int32, sim.Driver);
+                reg.Write(0x1234);
+                Assert.Equal(0x1234, sim.Session.Memory[0x20]);
+                sim.Session.Memory[0x20] = 0x55;
+                Assert.Equal(0x55, reg.Read());
+                Assert.Equal(0x55, reg.Value);
+            }
+        }
+
+        [Fact]
+        public void BitFieldsGoThroughShadowAndDirtyBit()
+        {
+            using (var sim = new Sim())
+            {
+                var reg = new Reg32("Test_Control", 0x2c, typeof(TestBF), RegType.int32, sim.Driver);
+                reg.AddField(new RegField32("Test_Control:Low", 0, 4, reg));
+                reg.AddField(new RegField32("Test_Control:High", 8, 8, reg));
+                reg.Apply(false);
+                Assert.False(reg.NeedApply);
+
+                IBitField low = reg.GetField((uint)TestBF.Low), high = reg.GetField((uint)TestBF.High);
+                Assert.Equal("High", high.ShortName);
+                high.Value = 0xAB;
+                Assert.True(reg.NeedApply);
+                Assert.Equal(0, sim.Session.Memory[0x2c]);
+                reg.Apply(false);
+                Assert.Equal(0xAB00, sim.Session.Memory[0x2c]);
+
+                low.Write(5);
+                Assert.Equal(0xAB05, sim.Session.Memory[0x2c]);
+
+                sim.Session.Memory[0x2c] = 0x1207;
+                Assert.Equal(7, low.Read());
+                Assert.Equal(0x12, high.Value);
+
+                high.LockBits();
+                reg.Write(0xFFFF);
+                Assert.Equal(0x12FF, sim.Session.Memory[0x2c]);
+                Assert.Equal(0xFF00L, reg.GetLockMask64());
+            }
+        }
+
+        [Fact]
+        public void UnmaskedUserEventFiresInstalledHandler()
+        {
+            using (var sim = new Sim())
+            using (var fired = new ManualResetEventSlim())
+            {
+                sim.Session.InstallHandler(AgVisa32.VisaEvents.MxsServiceRequest, (s, t, c, u) => { fired.Set(); return 0; }, 0);
+                sim.Session.EnableEvent(AgVisa32.VisaEvents.MxsServiceRequest, AgVisa32.EventMechanism.Handler);
+                sim.Driver.RegWrite(HardwareSimulation.CARRIER_CMD_ADDRESS, 1 << 31);
+                Assert.False(fired.Wait(100));
+                sim.Driver.RegWrite(HardwareSimulation.CARRIER_EVENT_MASK_ADDRESS, HardwareSimulation.EVENT_MASK_USER_EVENT);
+                Assert.True(fired.Wait(2000));
+                Assert.Equal(HardwareSimulation.EVENT_MASK_USER_EVENT, sim.Driver.RegRead(HardwareSimulation.CARRIER_EVENT_ADDRESS));
+            }
+        }
+
+        [Fact]
+        public void TimerWriteRaisesItsExpiredEvent()
+        {
+            using (var sim = new Sim())
+            using (var fired = new ManualResetEventSlim())
+            {
+                sim.Session.InstallHandler(AgVisa32.VisaEvents.MxsServiceRequest, (s, t, c, u) => { fired.Set(); return 0; }, 0);
+                sim.Session.EnableEvent(AgVisa32.VisaEvents.MxsServiceRequest, AgVisa32.EventMechanism.Handler);
+                sim.Driver.RegWrite(HardwareSimulation.CARRIER_EVENT_MASK_ADDRESS, HardwareSimulation.EVENT_MASK_TIMER2_EXPIRED);
+                sim.Driver.RegWrite(HardwareSimulation.CARRIER_TIMER2_ADDRESS, 200000); // 20 ms in 100 ns ticks
+                Assert.Equal(0, sim.Driver.RegRead(HardwareSimulation.CARRIER_EVENT_ADDRESS));
+                Assert.True(fired.Wait(2000));
+                Assert.Equal(HardwareSimulation.EVENT_MASK_TIMER2_EXPIRED, sim.Driver.RegRead(HardwareSimulation.CARRIER_EVENT_ADDRESS));
+            }
+        }
+    }
+
+    public class ErrorLogTests
+    {
+        [Fact]
+        public void ErrorQueueGivesFirstItemByPriorityWithChildrenEventsAndThrow()
+        {
+            var log = new ErrorLog("instrument");
+            var child = new ErrorLog("module");
+            log.AddChild(child);
+            int added = 0;
+            log.ErrorLogItemAdded += (s, e) => added++;
+            Assert.True(log.IsEmpty);
+
+            log.AddWarning("low battery");
+            child.AddError("child failed");
+            Assert.Equal(1, added);
+            Assert.False(log.IsEmpty);
+
+            Assert.Equal("low battery", log.GetFirstItem(ErrorPriorities.Warning).Message);
+            ErrorLogItem fromChild = log.GetFirstItem(ErrorPriorities.Error);
+            Assert.Equal("child failed", fromChild.Message);
+            Assert.Equal(ErrorPriorities.Error, fromChild.Priority);
+            Assert.True(log.IsEmpty);
+            Assert.Null(log.GetFirstItem(ErrorPriorities.Info));
+
+            var e = new InvalidParameterException("bad");
+            Assert.Same(e, Assert.Throws<InvalidParameterException>(() => log.ThrowException(e)));
+            ErrorLogItem item = log.GetFirstItem(ErrorPriorities.Info);
+            Assert.Equal(-2147205118, item.ErrorCode);
+            Assert.Equal(2, added);
+        }
+    }
+
+    public class SecureSettingsTests
+    {
+        private class OptionedSettings : SecureSettings
+        {
+            public OptionedSettings() : base("US12345678", "M9999A", new MockLicenseProxy())
+            {
+            }
+
+            public override string OptionName(long mask)
+            {
+                return mask == 1 ? "B01" : "B02";
+            }
+
+            public override long OptionMask(string name)
+            {
+                return name == "B01" ? 1 : 2;
+            }
+        }
+
+        [Fact]
+        public void WrittenSettingsReloadValidWithTheirValues()
+        {
+            byte[] written = null;
+            var settings = new SecureSettings(data => written = data, "M9999A", "M9999A", new MockLicenseProxy());
+            settings.PendingAssetNumber = "ASSET-7";
+            settings.Write(SecureWriteType.UserChange, string.Empty);
+            Assert.NotNull(written);
+
+            var reloaded = new SecureSettings(written, settings.UniqueId, null, "M9999A", "M9999A", new MockLicenseProxy());
+            Assert.True(reloaded.IsValid);
+            Assert.Equal("ASSET-7", reloaded.AssetNumber);
+
+            var wrongId = new SecureSettings(written, settings.UniqueId + 1, null, "M9999A", "M9999A", new MockLicenseProxy());
+            Assert.False(wrongId.IsValid);
+            Assert.Equal(string.Empty, wrongId.AssetNumber);
+
+            settings.PendingAssetNumber = "ASSET-8";
+            var refused = Assert.Throws<COMException>(() => settings.Write(SecureWriteType.Calibration, "not the authorization"));
+            Assert.Equal("Invalid authorization", refused.Message);
+        }
+
+        [Fact]
+        public void LicenseKeyChangeAddingAnOptionIsRefusedWithoutLicence()
+        {
+            var settings = new OptionedSettings();
+            settings.AddOption("B02");
+            var e = Assert.Throws<COMException>(() => settings.Write(SecureWriteType.LicenseKeyChange, string.Empty));
+            Assert.Equal(-2147205118, e.ErrorCode);
+            Assert.Contains("license required for M9999A_B02 upgrade", e.Message);
+        }
+    }
+
+    public class SelfTestAndUtilityTests
+    {
+        [Fact]
+        public void SelfTestManagerTurnsRecordsIntoCodeMessageAndLog()
+        {
+            var manager = new SelfTestManager();
+            manager.Add(new ModuleSelfTestRecord("M9999A", "US1", 3, "Supply", 5.0, 25.0) { LowerLimit = 4.5, UpperLimit = 5.5 });
+            Assert.Equal(0, manager.GetCode());
+            Assert.Equal("Selftest passed", manager.GetMessage());
+
+            manager.Add(new ModuleSelfTestRecord("M9999A", "US1", 3, "Current", 2.0, 25.0) { LowerLimit = 0, UpperLimit = 1, CustomErrorCode = -2147205102 });
+            Assert.Equal(-2147205102, manager.GetCode());
+            Assert.StartsWith("Module M9999A in slot [3]", manager.GetMessage());
+            string log = manager.GetLog();
+            Assert.Contains("Supply", log);
+            Assert.Contains("Current", log);
+        }
+
+        [Fact]
+        public void UnitConversionsAreInverse()
+        {
+            Assert.Equal(10.0, UnitUtil.Convert(1.0, Units.Volts, Units.dBm), 12);
+            Assert.Equal(10.0, UnitUtil.Convert(33.01, Units.dBm, Units.vRMS), 12);
+            Assert.Throws<Exception>(() => UnitUtil.Convert(1.0, Units.Volts, Units.Volts));
+        }
+
+        [Fact]
+        public void CodeTimerMeasuresElapsedTime()
+        {
+            double seconds = new CodeTimer().TimeAction("sleep", () => Thread.Sleep(50));
+            Assert.InRange(seconds, 0.045, 1.0);
+        }
+    }
+}
