@@ -49,6 +49,7 @@ namespace Agilent.ModularInstruments.Core.Events
         }
 
         public abstract void EnableEvent(int eventMask);
+        public abstract event EventHandler ABusCollectionComplete;
         public abstract void DisableEvent(int eventMask);
         public abstract void ClearEvent(int eventMask);
         public abstract int Events { get; }

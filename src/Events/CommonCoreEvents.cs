@@ -101,7 +101,7 @@ namespace Agilent.ModularInstruments.Core.Events
             }
         }
 
-        public virtual event EventHandler ABusCollectionComplete
+        public override event EventHandler ABusCollectionComplete
         {
             // This is the only event here whose handlers run inline, under mLock on the interrupt
             // thread.

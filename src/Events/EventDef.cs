@@ -41,6 +41,11 @@ namespace Agilent.ModularInstruments.Core.Events
 
 		void EventHandler(object sender, EventArgs args);
 
+		/// <summary>
+		/// Raised when an analog bus capture completes.
+		/// </summary>
+		event EventHandler ABusCollectionComplete;
+
 		Agilent.ModularInstruments.Core.Utility.IErrorLog ErrorLog { get; }
 
 		int GetEventMask(Enum EventId);

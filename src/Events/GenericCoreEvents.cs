@@ -112,6 +112,15 @@ namespace Agilent.ModularInstruments.Core.Events
         }
 
         /// <summary>
+        /// A generic module has no analog bus event bit.
+        /// </summary>
+        public override event EventHandler ABusCollectionComplete
+        {
+            add { throw new NotImplementedException("ABusCollectionComplete"); }
+            remove { }
+        }
+
+        /// <summary>
         /// Some instruments require updating shadow registers before accessing other registers during interrupt processing
         /// </summary>
         public override void PrepareRegisters()

@@ -279,6 +279,14 @@ namespace Agilent.ModularInstruments.Core.Flash
             WriteFlashCmd(RfFlashCmd.WritePageOfData, firstFlashAddr);
         }
 
+        /// <summary>
+        /// This flash is never read by DMA.
+        /// </summary>
+        protected override void InitiateFlashDmaRead(int numBytesToRead, int nextFlashAddr)
+        {
+            throw new NotSupportedException("AtmelFlash does not read by DMA.");
+        }
+
         protected override void InitiateFlashBufferRead(int numBytesToRead, int firstFlashAddr)
         {
             WriteFlashCmd(RfFlashCmd.ReadPageOfData, firstFlashAddr);

@@ -4,18 +4,6 @@ using Agilent.ModularInstruments.Core.Flash;
 
 namespace Agilent.ModularInstruments.Core.Fpga
 {
-    #region Utility delegates and structs
-    /// <summary>
-    /// A user must provide a delegate with this signature to open write a bit file to a specific target
-    /// </summary>
-    internal delegate void BitArrayWriteDelegate(byte[] bitPattern, bool bLastBitArray);
-
-    /// <summary>
-    /// A user must provide a delegate with this signature to open handle the completion of a bit file write
-    /// </summary>
-    internal delegate void CleanupDelegate();
-    #endregion
-
     /// <summary>
     /// Subclasses provide the three steps run by the write: initialize once, write each chunk, and
     /// clean up at the end.

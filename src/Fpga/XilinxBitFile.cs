@@ -12,18 +12,6 @@ using Agilent.ModularInstruments.Core.Driver.NonStandard;
 
 namespace Agilent.ModularInstruments.Core.Fpga
 {
-    #region delegates
-
-    // an BitArrayWriteDelegate accepts an array of bytes to be sent to the drivers, such as paxie, nifpga or spike
-    // bLastArray is true whenever this array includes the last byte of the file.
-    internal delegate void BitArrayWriteDelegate(byte[] arrayToWrite, bool bLastArray);
-
-    internal delegate void BitFileWriteProgressDelegate(string description, int bytesWrittenSoFar, int totalBytesToFile);
-
-    internal delegate void BitFileWriteFinishedDelegate(int totalBytesWritten, double totalTimeElapsed_sec, Exception e);
-
-    #endregion delegates
-
     internal static class XilinxBitFile
     {
         #region Methods

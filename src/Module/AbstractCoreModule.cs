@@ -28,7 +28,7 @@ using Agilent.ModularInstruments.Trigger;
 
 namespace Agilent.ModularInstruments.Core.Module
 {
-	public abstract class AbstractCoreModule : SettingsBase, ICoreModule
+	public abstract class AbstractCoreModule : SettingsBase, ICoreModule, IModuleService
 	{
 		#region Fields
 
@@ -1676,7 +1676,7 @@ namespace Agilent.ModularInstruments.Core.Module
 		{
 			ICommonBoard board = GetBoard(boardIndex);
 			if (board != null)
-				return board.BoardInfo.FlashID;
+				return unchecked((long)board.BoardInfo.FlashID);
 			return 0L;
 		}
 

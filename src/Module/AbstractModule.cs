@@ -4,7 +4,6 @@ using Agilent.ModularInstruments.Core.Utility.Log;
 using ILogger = Agilent.ModularInstruments.Core.Utility.Log.ILogger;
 using Agilent.ModularInstruments.Core.Register;
 using Agilent.ModularInstruments.Core.Secure;
-using Agilent.ModularInstruments.Core.Trigger;
 using Agilent.ModularInstruments.Core.License;
 
 namespace Agilent.ModularInstruments.Core.Module

@@ -99,6 +99,13 @@ namespace Agilent.ModularInstruments.Core.Module
         PLDADma1Cntrl4,		// named PLDADma1Cntrl4 to distinguish from PLDADma2Cntrl4
         PLDADma1Status,		// named PLDADma1Status to distinguish from PLDADma2Status
         PLDADma1Count,
+        // The power-on/off and power-monitor registers take the slots the DMA registers leave.
+        Tx1_Ppp = PLDADma1PCIAddrLow,
+        Tx2_Ppp = PLDADma1PCIAddrHigh,
+        Tx3_Ppp = PLDADma1LocalAddr,
+        Tx4_Ppp = PLDADma1XfrSize,
+        Tx5_Ppp = PLDADma1Status,
+        P5_vCur = PLDADma1Count,
     }
 
     // PLDADma1Cntrl4 Register Bit Field Definitions
@@ -111,6 +118,13 @@ namespace Agilent.ModularInstruments.Core.Module
         Dma1ScatterGather = 3,
         Dma1Abort = 4,
         Dma1Start = 5,
+        // Field names by bit (OperCode spans bits 5 to 7).
+        OperCode = 5,
+        ByteOrder = 4,
+        Source = 3,
+        Sign = 2,
+        Busy = 1,
+        TypeCntrl = 0,
     }
 
     /// <summary>
@@ -308,6 +322,8 @@ namespace Agilent.ModularInstruments.Core.Module
         Flash,			// Used for transfer between Carrier and config/user flash sector.  Sector is determined by write of flash cmd and word addr
         FlashRdDma,	// Used for transfer between flash memory and PCIe A2 Bar for DMA read
         ABus,			// Used for transfer between Carrier and DCA boards
+        RFShadow = SlugFlash,	// the plug-in (RF) flash shadow buffer
+        DMA0 = FlashRdDma,		// the DMA read FIFO in BAR3
     }
 
     /// <summary>
@@ -691,7 +707,20 @@ namespace Agilent.ModularInstruments.Core.Module
         TurnOffN7V,
         TurnOffN8V,
         TurnOffN15V,
-        TurnOffN16V
+        TurnOffN16V,
+        // Local power-control field names, each at the index of its bit.
+        LclInit = 11,
+        LclReset = 10,
+        LclProbeDis = 9,
+        P5vLclDis = 8,
+        P3v3LclDis = 7,
+        P12vLclDis = 6,
+        Pt12vLclDis = 5,
+        Nt12vLclDis = 4,
+        P8v5LclDis = 3,
+        P6v5LclDis = 2,
+        P1v8LclDis = 1,
+        LclPdcStatus = 0
     }
 
     /// <summary>
@@ -874,6 +903,8 @@ namespace Agilent.ModularInstruments.Core.Module
         JtagTMS,
         JtagTDI,
         JtagTDO,
+        Header = JtagTCK,	// first and last of the registers ApplyJtagRegs writes
+        IR = JtagTDO,
     }
 
     [System.Reflection.Obfuscation(Exclude = true)]

@@ -362,6 +362,11 @@ namespace Agilent.ModularInstruments.Core.Module
 	/// </summary>
 	public struct CommonRegAddr
 	{
+		public const int VersionSlotReg = 0x430;
+		public const int RfShadowBufAddr = 0x800;
+		public const int FlashBufAddr = 0x1000;
+		public const int ABusBufAddr = 0x2000;
+
 		/// <summary>
 		/// A ENUM used in the developement stage, kind of a live prototype.
 		/// </summary>

@@ -598,7 +598,7 @@ namespace Agilent.ModularInstruments.Core.Module
 		{
 			if (ForceApply)
 			{
-				SetPropertyChangePending(CommonPropertyChanged.All);
+				SetPropertyChangePending((Agilent.ModularInstruments.Core.Settings.CorePropertyChanged)CommonPropertyChanged.All);
 			}
 
 			foreach (ICoreSettings res in TriggerResources)

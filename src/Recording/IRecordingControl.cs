@@ -9,6 +9,7 @@
 using System.IO;
 using Agilent.ModularInstruments.Core.Register;
 using Agilent.ModularInstruments.Core.Events;      // For ICoreWaitObject
+using Agilent.ModularInstruments.Core.Module;
 using System;
 using System.Threading;
 

@@ -8,6 +8,7 @@ using Agilent.ModularInstruments.Core.Register;
 using Agilent.ModularInstruments.Core.Utility;
 using Agilent.ModularInstruments.Core.Utility.Log;
 using Agilent.ModularInstruments.Core.Events;
+using Agilent.ModularInstruments.Core.Module;
 using Agilent.ModularInstruments.Common.IO;
 
 

@@ -280,20 +280,21 @@ namespace Agilent.ModularInstruments.Common.IO
 
         /// <summary>
         /// The word index of offset in the buffer window that holds it, with the window, or 0 and
-        /// null when no window does.
+        /// null when no window does. Where windows overlap, the one based nearest below wins.
         /// </summary>
         private int FindWindow(int offset, out int[] window)
         {
+            window = null;
+            int baseOffset = 0;
             foreach (KeyValuePair<int, int[]> entry in Buffer32)
             {
-                if (offset >= entry.Key && offset < entry.Key + 4 * entry.Value.Length)
+                if (offset >= entry.Key && offset < entry.Key + 4 * entry.Value.Length && (window == null || entry.Key > baseOffset))
                 {
                     window = entry.Value;
-                    return (offset - entry.Key) / 4;
+                    baseOffset = entry.Key;
                 }
             }
-            window = null;
-            return 0;
+            return window == null ? 0 : (offset - baseOffset) / 4;
         }
     }
 }
