@@ -331,6 +331,9 @@ namespace Agilent.ModularInstruments.Core.Module
 
 			new CommonRegAddr(eCommonReg.Trig3, 0x38),
 			new CommonRegAddr(eCommonReg.Trig4, 0x3C),
+			new CommonRegAddr(eCommonReg.Trig5, 0x238),
+			new CommonRegAddr(eCommonReg.Trig6, 0x23c),
+			new CommonRegAddr(eCommonReg.Trig7, 0x240),
 			new CommonRegAddr(eCommonReg.Timer2, 0x54),
 			new CommonRegAddr(eCommonReg.Timer3, 0x58),
 			new CommonRegAddr(eCommonReg.Timer4, 0x5C),

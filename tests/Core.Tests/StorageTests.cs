@@ -1,0 +1,255 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using Agilent.ModularInstruments.Core.ABus;
+using Agilent.ModularInstruments.Core.Board;
+using Agilent.ModularInstruments.Core.FileSystem;
+using Agilent.ModularInstruments.Core.Flash;
+using Agilent.ModularInstruments.Core.Fpga;
+using Agilent.ModularInstruments.Core.Instrument;
+using Agilent.ModularInstruments.Core.Recording;
+using Agilent.ModularInstruments.Core.Status;
+using Agilent.ModularInstruments.Core.DspLib;
+using Xunit;
+
+namespace Core.Tests
+{
+    public class FlashTests
+    {
+        [Fact]
+        public void FlashFileSystemWritesAndReadsStringAndBinaryFiles()
+        {
+            using (var rig = new FlashRig())
+            {
+                rig.Files.WriteFlashFile(FlashRig.NotesFile, "calibrated on bench 3");
+                byte[] blob = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7)).ToArray();
+                rig.Files.WriteFlashFile(FlashRig.BinaryFile, blob);
+
+                Assert.Equal("calibrated on bench 3", rig.Files.ReadFlashFileAsString(FlashRig.NotesFile));
+                Assert.Equal(blob, rig.Files.ReadFlashFileAsBinary(FlashRig.BinaryFile));
+                Assert.Equal(8192, rig.Files.FileSize(FlashRig.NotesFile));
+            }
+        }
+
+        [Fact]
+        public void FlashStreamRoundTrip()
+        {
+            using (var rig = new FlashRig())
+            {
+                byte[] data = Enumerable.Range(0, 3000).Select(i => (byte)(i % 251)).ToArray();
+                using (var w = new FlashStream(rig.Flash, 129, 1, FileAccess.Write))
+                    w.Write(data, 0, data.Length);
+                byte[] back = new byte[data.Length];
+                using (var r = new FlashStream(rig.Flash, 129, 1, FileAccess.Read))
+                    Assert.Equal(data.Length, r.Read(back, 0, back.Length));
+                Assert.Equal(data, back);
+            }
+        }
+
+        [Fact]
+        public void WbuBoardHeaderIsWrittenAndReadBack()
+        {
+            using (var rig = new FlashRig())
+            {
+                var files = new FlashFileSystem(rig.Flash, new List<FlashFileInfo> { new FlashFileInfo(0, FlashFileType.String, 128, 0u, 64u) });
+                var info = new WbuBoardInfo(files, null, null, null, null, "1.0.0.0");
+                Assert.Equal("None", info.PendingPartNumber);
+                info.PendingPartNumber = "U2501323011";
+                info.PendingSerialNumber = "MY123456789";
+                info.PendingMaterialRevision = "A01";
+                info.PendingName = "CARRIER";
+                info.PendingHardwareRevision = 7;
+                info.PendingOptionFlags = 0x21;
+                info.BoardWrite();
+
+                var reread = new WbuBoardInfo(files, null, null, null, null, "1.0.0.0");
+                Assert.Equal("U2501323011", reread.PartNumber);
+                Assert.Equal("MY123456789", reread.SerialNumber);
+                Assert.Equal("CARRIER", reread.Name);
+                Assert.Equal(7, reread.HardwareRevision);
+                Assert.Equal(0x21, reread.OptionFlags);
+            }
+        }
+    }
+
+    public class BasicFileSystemTests
+    {
+        [Fact]
+        public void SaveLoadCatalogDeleteRoundTripOverAStream()
+        {
+            var store = new MemoryStream();
+            var fs = new BasicFileSystem(null, store, 1 << 20);
+            fs.LoadFromBackingStore();
+            fs.Write("cal.dat", new byte[] { 1, 2, 3 });
+            fs.Write("notes.txt", Encoding.ASCII.GetBytes("hello"));
+            fs.Remove("cal.dat");
+            fs.StoreToBackingStore();
+
+            var reloaded = new BasicFileSystem(new MemoryStream(store.ToArray()), null, 1 << 20);
+            reloaded.LoadFromBackingStore();
+            Assert.Equal(new[] { "notes.txt" }, reloaded.Catalog.Select(i => i.Name).ToArray());
+            Assert.Equal(5, reloaded.Catalog[0].Size);
+            Assert.Equal("hello", Encoding.ASCII.GetString(reloaded.Read("notes.txt")));
+        }
+    }
+
+    public class BitFileTests
+    {
+        internal static byte[] MakeBitFile(int payload)
+        {
+            var ms = new MemoryStream();
+            ms.Write(new byte[] { 0, 9, 0x0f, 0xf0, 0x0f, 0xf0, 0x0f, 0xf0, 0x0f, 0xf0, 0, 0, 1 });
+            foreach (var (key, text) in new[] { ('a', "design.ncd;UserID=0xFFFFFFFF"), ('b', "6slx45tfgg484"), ('c', "2013/05/01"), ('d', "15:43:00") })
+            {
+                ms.WriteByte((byte)key);
+                ms.WriteByte(0);
+                ms.WriteByte((byte)(text.Length + 1));
+                ms.Write(Encoding.ASCII.GetBytes(text));
+                ms.WriteByte(0);
+            }
+            ms.WriteByte((byte)'e');
+            ms.Write(new byte[] { 0, 0, (byte)(payload >> 8), (byte)payload });
+            ms.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xAA, 0x99, 0x55, 0x66 });
+            for (int i = 0; i < payload - 8; i++)
+                ms.WriteByte((byte)(i * 13 + 1));
+            return ms.ToArray();
+        }
+
+        [Fact]
+        public void HeaderParsesAndPayloadStreamsInChunksWithEachSwapping()
+        {
+            byte[] file = MakeBitFile(20000);
+            XilinxBitFile.ParseBitFileInfo(file, out string a, out string b, out string c, out string d, out int e);
+            Assert.Equal(new[] { "design.ncd", "6slx45tfgg484", "2013/05/01", "15:43:00" }, new[] { a, b, c, d });
+            Assert.Equal(20000, e);
+
+            int sync = Array.IndexOf(file, (byte)0xAA) - 4;
+            foreach (DataSwapping swapping in Enum.GetValues(typeof(DataSwapping)))
+            {
+                var chunks = new List<(byte[] data, bool last)>();
+                int total = -1;
+                Exception error = null;
+                using (var done = new ManualResetEventSlim())
+                {
+                    XilinxBitFile.WriteBitFileInThread(new BinaryReader(new MemoryStream(file)), swapping,
+                        (data, last) => chunks.Add(((byte[])data.Clone(), last)), null, null,
+                        (n, t, ex) => { total = n; error = ex; done.Set(); }, "test");
+                    Assert.True(done.Wait(5000));
+                }
+                Assert.Null(error);
+                // Swapping pads the data after the sync out to a 4-byte boundary.
+                int pad = swapping == DataSwapping.None ? 0 : 4 - (sync + 4) % 4;
+                Assert.Null(error);
+                Assert.Equal(new[] { 8192, 8192, file.Length + pad - 16384 }, chunks.Select(x => x.data.Length).ToArray());
+                Assert.Equal(new[] { false, false, true }, chunks.Select(x => x.last).ToArray());
+                Assert.Equal(file.Length + pad, total);
+                byte[] first = chunks[0].data;
+                Assert.Equal(file.Take(sync).ToArray(), first.Take(sync).ToArray());
+                // The first word after the sync, as each swapping leaves it.
+                int w = Array.IndexOf(first, (byte)(swapping == DataSwapping.None ? 0xAA : 0x66), sync);
+                byte[] word = first.Skip(w).Take(4).ToArray();
+                if (swapping == DataSwapping.None)
+                    Assert.Equal(new byte[] { 0xAA, 0x99, 0x55, 0x66 }, word);
+                else if (swapping == DataSwapping.Endian32bitSwap)
+                    Assert.Equal(new byte[] { 0x66, 0x55, 0x99, 0xAA }, word);
+                else
+                    Assert.Equal(new byte[] { 0x99, 0x55, 0x66, 0xAA }, first.Skip(Array.IndexOf(first, (byte)0x99, sync)).Take(4).ToArray());
+            }
+        }
+    }
+
+    public class RecordingBufferTests
+    {
+        [Fact]
+        public void AppendPrintSaveLoad()
+        {
+            var buffer = new RecordingBuffer(64, 0x7000, 0x7004, 0x7008);
+            buffer.AppendAddressAndWriteData(0, 0x34, 1234);
+            buffer.AppendAddressAndWriteData(0, 0x2c, 0x55);
+            buffer.SetMainSectionIndex();
+            buffer.AppendAddressAndWriteData(0, 0x40, 7);
+            int used = buffer.BufferIndex;
+
+            var text = new MemoryStream();
+            buffer.Print(new StreamWriter(text));
+            string printed = Encoding.UTF8.GetString(text.ToArray());
+            Assert.Contains("Addr: 0x00034   Data: 0x000004d2", printed);
+            Assert.Contains("Addr: 0x00040   Data: 0x00000007", printed);
+
+            var saved = new MemoryStream();
+            buffer.Save(new BinaryWriter(saved));
+            var loaded = new RecordingBuffer(1, 0x7000, 0x7004, 0x7008);
+            loaded.Load(new BinaryReader(new MemoryStream(saved.ToArray())), new Dictionary<int, int>());
+            Assert.Equal(used, loaded.BufferIndex);
+            Assert.Equal(buffer.Buffer.Take(used), loaded.Buffer.Take(used));
+        }
+    }
+
+    public class ABusTestPointTests
+    {
+        [Fact]
+        public void TestPointsParseAndCheckLimits()
+        {
+            var csv = "# node, units, expected, min, max, info\n\nP5V, V, 5.0, 4.75, 5.25\nTemp, C, 40, 0, 85, true\n";
+            var points = ABusNodeTestPoint.CreateTestPoints(new MemoryStream(Encoding.ASCII.GetBytes(csv))).ToList();
+            Assert.Equal(2, points.Count);
+            Assert.Equal("P5V", points[0].ABusNodeName);
+            Assert.True(points[0].IsWithinLimits(5.25));
+            Assert.False(points[0].IsWithinLimits(5.3));
+            Assert.True(points[1].IsInformation);
+            Assert.Contains("INFO", points[1].OutOfLimitErrorMessage("M9999A", 3, 90));
+            var e = Assert.Throws<COMException>(() => new ABusNodeTestPoint("P5V, V, five, 4, 6"));
+            Assert.Equal(-2147205118, e.ErrorCode);
+        }
+    }
+
+    public class FixtureLossTableTests
+    {
+        [Fact]
+        public void OffsetsInterpolateAndTableSavesAndLoads()
+        {
+            var table = new FixtureLossTable { Enabled = true };
+            table.SetTable("cable", new[] { 2e9, 1e9, 3e9 }, new[] { -6.0, 0.0, -12.0 });
+            Assert.True(table.GetOffset(1.5e9, out double mid));
+            Assert.Equal(-3.0, mid, 9);
+            Assert.True(table.GetOffset(5e9, out double above));
+            Assert.Equal(-12.0, above);
+
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".flt");
+            try
+            {
+                table.Save(path);
+                var loaded = new FixtureLossTable { Enabled = true };
+                Assert.Equal("cable", loaded.Load(path));
+                loaded.GetTable(out string name, out double[] f, out double[] p);
+                Assert.Equal(new[] { 1e9, 2e9, 3e9 }, f);
+                Assert.Equal(new[] { 0.0, -6.0, -12.0 }, p);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+    }
+
+    public class StatusEventsTests
+    {
+        [Fact]
+        public void StatusBitsSetClearAndTest()
+        {
+            var status = new CoreStatusEvents();
+            status.SetStatusEvent(CoreStatusEventBits.CheckErrorQueue);
+            status.SetStatusEvent(0x10L);
+            Assert.True(status.GetStatusEventState(CoreStatusEventBits.CheckErrorQueue));
+            Assert.Equal(0x11L, status.StatusEventRegister);
+            status.ClearStatusEvent(CoreStatusEventBits.CheckErrorQueue);
+            Assert.False(status.GetStatusEventState(CoreStatusEventBits.CheckErrorQueue));
+            status.Reset();
+            Assert.Equal(0L, status.StatusEventRegister);
+        }
+    }
+}
