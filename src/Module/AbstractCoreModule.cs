@@ -1361,7 +1361,7 @@ namespace Agilent.ModularInstruments.Core.Module
 			try
 			{
 				string directory = GetValue("DefaultDir", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
-				string scriptPath = string.Format("{0}\\{1}InitializeHardware.txt", directory, ModelNumber);
+				string scriptPath = Path.Combine(directory, ModelNumber + "InitializeHardware.txt");
 				if (File.Exists(scriptPath))
 					ExecuteRegisterScript(new FileStream(scriptPath, FileMode.Open, FileAccess.Read, FileShare.Read));
 			}

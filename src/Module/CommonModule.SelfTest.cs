@@ -116,7 +116,7 @@ namespace Agilent.ModularInstruments.Core.Module
 
 		protected virtual void SelfTestAgilentIo()
 		{
-			RegistryKey ioRegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Agilent\IO Libraries Suite\CurrentVersion");
+			RegistryKey ioRegKey = Registry.LocalMachine?.OpenSubKey(@"SOFTWARE\Agilent\IO Libraries Suite\CurrentVersion");
 			bool pass = true;
 			string customMessage;
 			var ioVer = "Not Found";

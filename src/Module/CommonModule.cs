@@ -541,10 +541,10 @@ namespace Agilent.ModularInstruments.Core.Module
 		{
 			Triggers = new ICoreTrigger[]
 						{
-							new AnalogTrigger(LogicalTrigger.Trig0, this),
 							new AnalogTrigger(LogicalTrigger.Trig1, this),
-							new CardToCardTrigger(LogicalTrigger.Trig2, this),
-							new CardToCardTrigger(LogicalTrigger.Trig3, this)
+							new AnalogTrigger(LogicalTrigger.Trig2, this),
+							new CardToCardTrigger(LogicalTrigger.CardToCardTrigger1, this),
+							new CardToCardTrigger(LogicalTrigger.CardToCardTrigger2, this)
 						};
 			// The resources are the same objects as Triggers, not copies.
 			TriggerResources = new ICoreTrigger[]
@@ -707,6 +707,21 @@ namespace Agilent.ModularInstruments.Core.Module
 		{
 			get { return CommonReg.VersionSlot.Field(VersionSlotBF.Slot).Value; }
 		}
+
+		protected override BoardCarrier CreateBoardCarrier(IBitField flashError)
+		{
+			return CreateBoardCarrier(flashError, NO_MINIMUM_FPGA_VERSION);
+		}
+
+		protected override BoardPlugIn CreateBoardPlugIn(IBitField plugInJtagEnable, IBitField flashError, Reg32T<SlugFlashCmdBF> flashCmdReg, Reg32 flashLockReg)
+		{
+			return CreateBoardPlugIn(plugInJtagEnable, flashError, flashCmdReg, flashLockReg, NO_MINIMUM_FPGA_VERSION);
+		}
+
+		/// <summary>
+		/// The minimum FPGA version of a board created without one: any version meets it.
+		/// </summary>
+		protected const string NO_MINIMUM_FPGA_VERSION = "0.0.0.0";
 
 		protected override BoardCarrier CreateBoardCarrier(IBitField flashError, string minimumFpgaVersion)
 		{
