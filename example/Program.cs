@@ -38,6 +38,14 @@ class Program
         Console.WriteLine("Self-test log:");
         Console.WriteLine(module.SelfTestLog);
 
+        try
+        {
+            module.GenerateEvent(ModuleEvent.Timer, 500);
+        }
+        catch (Exception)
+        {
+            // The rejected delay is queued in the module's error log.
+        }
         module.ErrorQuery(out code, out message);
         Console.WriteLine("Error query:      {0} {1}", code, message);
         module.Close();
