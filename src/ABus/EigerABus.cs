@@ -10,6 +10,7 @@ namespace Agilent.ModularInstruments.Core.ABus
 {
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using Agilent.ModularInstruments.Core.Module;
     using Agilent.ModularInstruments.Core.Utility;
 
@@ -71,19 +72,21 @@ namespace Agilent.ModularInstruments.Core.ABus
         {
             switch (Category)
             {
-                // None and Current both return every mapped name comma-joined, voltage nodes
-                // included. Voltage falls through to an empty string, and any other category
-                // throws.
+                // None returns every mapped name comma-joined, Current the nodes measured in
+                // amperes and Voltage those in volts; any other category throws.
                 case ABusNodeCategory.None:
-                case ABusNodeCategory.Current:
                     {
                         var all = new string[this.mNodeNameMap.Count];
                         this.mNodeNameMap.Keys.CopyTo(all, 0);
                         return string.Join(",", all);
                     }
 
+                case ABusNodeCategory.Current:
                 case ABusNodeCategory.Voltage:
-                    break;
+                    {
+                        string units = Category == ABusNodeCategory.Current ? "A" : "V";
+                        return string.Join(",", this.mNodeNameMap.Keys.Where(name => this.GetNodeUnits(name) == units));
+                    }
 
                 default:
                     throw new Exception(string.Format("ABus category '{0}' not found", Category.ToString()));

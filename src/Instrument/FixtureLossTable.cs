@@ -498,7 +498,7 @@ namespace Agilent.ModularInstruments.Core.Instrument
                     {
                         // dB converts to linear voltage with 10^(dB/20); for example -6 dB gives
                         // about 0.501.
-                        P1 = Math.Pow(10.0, this.mActivePowerTable[upperIndex].Offset / 20.0);
+                        P1 = Math.Pow(10.0, this.mActivePowerTable[lowerIndex].Offset / 20.0);
                         lastv1Index = lowerIndex;
                     }
                     flatness[i].re = P1;
@@ -506,12 +506,12 @@ namespace Agilent.ModularInstruments.Core.Instrument
                 }
                 if (lowerIndex != lastv1Index)
                 {
-                    P1 = Math.Pow(10.0, this.mActivePowerTable[upperIndex].Offset / 20.0);
+                    P1 = Math.Pow(10.0, this.mActivePowerTable[lowerIndex].Offset / 20.0);
                     lastv1Index = lowerIndex;
                 }
                 if (upperIndex != lastv2Index)
                 {
-                    P2 = Math.Pow(10.0, this.mActivePowerTable[lowerIndex].Offset / 20.0);
+                    P2 = Math.Pow(10.0, this.mActivePowerTable[upperIndex].Offset / 20.0);
                     lastv2Index = upperIndex;
                 }
                 // Interpolates in the linear domain, not in dB as GetOffset does.

@@ -113,6 +113,7 @@ namespace Agilent.ModularInstruments.Core.Module
 			}
 			this.ModuleDeviceID = moduleType;
 			this.ErrorLog = CreateErrorLog(string.Format("{0} (slot {1})", moduleName, visaSession == null ? -1 : visaSession.SlotNumber));
+			this.ErrorLog.ErrorLogItemAdded += ErrorLogItemAdded;
 			mPxiSessions = CreatePxiSessions(visaSession);
 			if (mPxiSessions.Length > 0)
 				mPxiSessionBar0 = mPxiSessions[0];
@@ -267,7 +268,7 @@ namespace Agilent.ModularInstruments.Core.Module
 		{
 			get
 			{
-				return "TODO";
+				return string.Format("{0},{1},{2}", ModelNumber, SerialNumber, FirmwareRevision);
 			}
 		}
 		#endregion
@@ -2100,6 +2101,8 @@ namespace Agilent.ModularInstruments.Core.Module
 				StringBuilder builder = new StringBuilder();
 				foreach (var license in list)
 				{
+					builder.Append(license.Value);
+					builder.Append(";");
 				}
 				if (builder.Length > 0)
 					builder.Length--;

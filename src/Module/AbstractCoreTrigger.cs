@@ -83,8 +83,6 @@ namespace Agilent.ModularInstruments.Core.Module
 		/// <param name="moduleBase">The module derived class that contains a AbstractCoreModule</param>
 		protected AbstractCoreTrigger(LogicalTrigger id, ICoreModule moduleBase) : this(id, new PropertyLimits<double>(0, 1000), moduleBase)
         {
-            // This runs after the chained constructor, so ErrorLog is unset while that constructor
-            // runs. The other constructor never sets ErrorLog at all.
             ErrorLog = moduleBase.ErrorLog;
         }
 
@@ -100,6 +98,7 @@ namespace Agilent.ModularInstruments.Core.Module
 			// The limits object is stored as given, not copied, so later changes to it affect
 			// Duration validation.
 			this.mModuleBase = moduleBase;
+			ErrorLog = moduleBase.ErrorLog;
 
 			this.TriggerId = id;
 			this.mName = Agilent.ModularInstruments.Utility.Description.GetAttribute(id);

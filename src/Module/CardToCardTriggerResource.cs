@@ -15,20 +15,22 @@ namespace Agilent.ModularInstruments.Core.Module
 
         // constructor
         public CardToCardTriggerResource(LogicalTrigger whichTrig, ICoreModule moduleBase)
-            : this(whichTrig, 4e-09, moduleBase, CommonCoreTrigger.CommonTriggerSupportedSources(whichTrig), WDIFTriggerSourceToSelect) { }
+            : this(whichTrig, 4e-09, moduleBase, CommonCoreTrigger.CommonTriggerSupportedSources(whichTrig), CommonTriggerSourceToSelect) { }
 
         public CardToCardTriggerResource(LogicalTrigger whichTrig, ICoreModule moduleBase, TriggerSource[] supportedSources, MapTriggerSourceToSelect mapTriggerSourceDelegate)
             : base(whichTrig, 4e-09, moduleBase, supportedSources, mapTriggerSourceDelegate) { }
 
         /// <summary>
         /// Select codes for this trigger's source multiplexer: Software maps to 0 and CardToCard0-3
-        /// map to 24-27. Any other source throws, so supported source lists passed with this map
-        /// may hold only these five.
+        /// map to 24-27; Off selects no source. Any other source throws, so supported source lists
+        /// passed with this map may hold only these five.
         /// </summary>
         protected static int WDIFTriggerSourceToSelect(TriggerSource source)
         {
             switch (source)
             {
+                case TriggerSource.Off:
+                    return SELECT_NO_SOURCE;
                 case TriggerSource.Software:
                     return 0;
 

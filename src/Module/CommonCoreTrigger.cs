@@ -24,6 +24,11 @@ namespace Agilent.ModularInstruments.Core.Module
 		/// </summary>
 		public const double COMMON_TRIGGER_RESOLUTION = (4E-9);
 
+		/// <summary>
+		/// The TrigOutSelect value for TriggerSource.Off: it selects none of the sources.
+		/// </summary>
+		protected const int SELECT_NO_SOURCE = 0xF;
+
 		#region Protected Members
 		/// <summary>
 		/// Clock period used to convert the trigger duration into register values.
@@ -74,8 +79,7 @@ namespace Agilent.ModularInstruments.Core.Module
         };
 
 		/// <summary>
-		/// Trigger2 sources; Hardware4 appears in this list but is not handled by
-		/// CommonTriggerSourceToSelect, so a derived mapping is needed before it can be used.
+		/// Trigger2 sources.
 		/// </summary>
 		private static readonly TriggerSource[] mCommonTriggerSources2 = {
 																			 TriggerSource.Hardware1,
@@ -347,9 +351,11 @@ namespace Agilent.ModularInstruments.Core.Module
 					return 5;
 				case TriggerSource.Hardware3:
 					return 6;
+				case TriggerSource.Hardware4:
+					return 7;
+				case TriggerSource.Off:
+					return SELECT_NO_SOURCE;
 				default:
-					// Hardware4 is missing here, so Trigger2, Trigger3 and Trigger4 need a
-					// different delegate before that source can be used.
 					throw new InternalApplicationException(string.Format("Unsupported TriggerSource ({0}), should have been detected in Validate()", source));
 			}
 		}

@@ -293,8 +293,8 @@ namespace Agilent.ModularInstruments.Core.Module
 						measuredValue = MeasureABus(parameter, 800, 10, 1, 10, expected)[9];
 
 						// The expected value is passed as the upper limit and minValue as the
-						// lower limit, with inclusive limits.
-						AddSelfTestRecord(parameter, measuredValue, minValue, expected, sourceName, true, true,
+						// lower limit, with inclusive limits, in the node's units.
+						AddSelfTestRecord(parameter, measuredValue, expected, minValue, GetABusNodeUnits(parameter), true, true,
 						                  -2147205102, customMessage, isInformational);
 					}
 				}

@@ -468,9 +468,9 @@ namespace Agilent.ModularInstruments.Core.Module
 		{
 			mTimerLimits.CheckValidity(secs, "Timer Delay", ErrorLog);
 			const int timerTick = 100; // 100 ns timer ticks = 10 MHz
-			// The delay is converted to 100 ns ticks and rounded. For example, 1.5 s gives
-			// 15000000 ticks, and 429 s gives 4290000000.
-			int val = (int)((secs * 1000000000) / (double) timerTick + 0.5);
+			// The delay is converted to 100 ns ticks and rounded into the 32-bit unsigned count. For
+			// example, 1.5 s gives 15000000 ticks, and 429 s gives 4290000000.
+			int val = unchecked((int)(uint)((secs * 1000000000) / (double) timerTick + 0.5));
 			WriteRegWithPeerForwarding(timerReg, val);
 		}
 

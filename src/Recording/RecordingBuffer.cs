@@ -261,6 +261,15 @@ namespace Agilent.ModularInstruments.Core.Recording
 			{
 				writeStream.Write(mBuffer[i]);
 			}
+			// The sections, the control range and the completion value, so a loaded recording
+			// plays as the saved one.
+			writeStream.Write(mMainSectionIndex);
+			writeStream.Write(mLoopbackSectionIndex);
+			writeStream.Write(mEndSectionIndex);
+			writeStream.Write(mFirstControlIndex);
+			writeStream.Write(mLastControlIndex);
+			writeStream.Write(StreamCompleteValue);
+			writeStream.Write(mClosed);
 		}
 
 		/// <summary>
@@ -271,8 +280,8 @@ namespace Agilent.ModularInstruments.Core.Recording
 		/// <exception cref="InvalidParameterException"> If the address written can not be found in the map provided.</exception>
 		public void Load(BinaryReader readStream, Dictionary<int, int> visaAddressMap)
 		{
-			// Reads fields in the same order Save writes them: capacity, used length, then the
-			// words.
+			// Reads fields in the same order Save writes them: capacity, used length, the words,
+			// then the sections, the control range and the completion value.
 			int newBufferLength = readStream.ReadInt32();
 			int newBufferIndex = readStream.ReadInt32();
 			int dataCountrem = 0;
@@ -283,6 +292,13 @@ namespace Agilent.ModularInstruments.Core.Recording
 			for (int i = 0; i < newBufferIndex; i++)
 			{
 				int data = readStream.ReadInt32();
+				// An array whose words end on an odd index is padded to the next 64-bit boundary,
+				// so a header always starts at an even index and an odd one here is the pad.
+				if (dataCountrem <= 0 && (i & 1) == 1)
+				{
+					newBuffer[i] = data;
+					continue;
+				}
 				// When no data words remain for the current header, this word is treated as a new
 				// address header.
 				if (dataCountrem-- <= 0)
@@ -304,6 +320,13 @@ namespace Agilent.ModularInstruments.Core.Recording
 			mBufferLength = newBufferLength;
 			mBufferIndex = newBufferIndex;
 			mBuffer = newBuffer;
+			mMainSectionIndex = readStream.ReadInt32();
+			mLoopbackSectionIndex = readStream.ReadInt32();
+			mEndSectionIndex = readStream.ReadInt32();
+			mFirstControlIndex = readStream.ReadInt32();
+			mLastControlIndex = readStream.ReadInt32();
+			StreamCompleteValue = readStream.ReadInt32();
+			mClosed = readStream.ReadBoolean();
 		}
 
 		/// <summary>

@@ -292,7 +292,7 @@ namespace Agilent.ModularInstruments.Core.Recording
             else
             {
                 var data = new int[length];
-                System.Buffer.BlockCopy(data32, offset, data, 0, length * 4);
+                Array.Copy(data32, offset, data, 0, length);
                 ArrayWrite(barOffset, data, length);
             }
         }

@@ -255,7 +255,8 @@ namespace Agilent.ModularInstruments.Core.Utility
                                         // A count of 100000 or more fires later on a pool thread;
                                         // smaller counts fire at once on this thread, still under
                                         // the lock. For example 250000 waits 25 ms in
-                                        // SimulateTimer.
+                                        // SimulateTimer. The count is a 32-bit unsigned value.
+                                        val &= 0xFFFFFFFFL;
                                         int timerMask = GetTimerMask(offset);
 
                                         if (val >= 100000) // 10 ms

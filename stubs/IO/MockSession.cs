@@ -217,8 +217,27 @@ namespace Agilent.ModularInstruments.Common.IO
             }
         }
 
+        /// <summary>
+        /// A page-aligned block write goes to the module's control-stream FIFO, which plays the
+        /// register writes it holds: a header word (count - 1 in bits 18 to 30, word address in
+        /// bits 0 to 16) followed by that many data words written to consecutive registers, each
+        /// header at an even position.
+        /// </summary>
         public void MoveOut32PageAligned(short space, int offset, int count, int[] data, int dataOffset)
         {
+            int i = 0;
+            while (i < count)
+            {
+                int header = data[dataOffset + i];
+                int words = ((header >> 18) & 0x1FFF) + 1;
+                int address = (header & 0x1FFFF) << 2;
+                for (int k = 0; k < words && i + 1 + k < count; k++)
+                {
+                    Out32(space, address + 4 * k, data[dataOffset + i + 1 + k]);
+                }
+                i += 1 + words;
+                i += i & 1;
+            }
         }
 
         /// <summary>
