@@ -180,12 +180,26 @@ namespace Core.Tests
             Assert.Contains("Addr: 0x00034   Data: 0x000004d2", printed);
             Assert.Contains("Addr: 0x00040   Data: 0x00000007", printed);
 
+            // An array of two words (padded to the next 64-bit boundary), then a peer forwarding
+            // address write whose module address Load maps to the current one.
+            buffer.AppendData((2 - 1) << 18 | (0x80 >> 2));
+            buffer.Append(new[] { 11, 12 }, 0, 2);
+            buffer.AppendData(0);
+            buffer.SetEndSectionIndex();
+            buffer.AppendAddressAndData(0x7004, 5);
+            buffer.CloseRecording();
+            used = buffer.BufferIndex;
+
             var saved = new MemoryStream();
             buffer.Save(new BinaryWriter(saved));
             var loaded = new RecordingBuffer(1, 0x7000, 0x7004, 0x7008);
-            loaded.Load(new BinaryReader(new MemoryStream(saved.ToArray())), new Dictionary<int, int>());
+            loaded.Load(new BinaryReader(new MemoryStream(saved.ToArray())), new Dictionary<int, int> { { 5, 9 } });
             Assert.Equal(used, loaded.BufferIndex);
-            Assert.Equal(buffer.Buffer.Take(used), loaded.Buffer.Take(used));
+            Assert.Equal(buffer.Buffer.Take(used - 3), loaded.Buffer.Take(used - 3));
+            Assert.Equal(9, loaded.Buffer[used - 3]);
+            Assert.Equal(new[] { buffer.MainSectionIndex, buffer.LoopbackSectionIndex, buffer.EndSectionIndex, buffer.StreamCompleteValue },
+                new[] { loaded.MainSectionIndex, loaded.LoopbackSectionIndex, loaded.EndSectionIndex, loaded.StreamCompleteValue });
+            Assert.NotEqual(loaded.MainSectionIndex, loaded.EndSectionIndex);
         }
     }
 
