@@ -17,7 +17,7 @@ class Program
 
         Console.WriteLine("Model:            {0}", module.ModelNumber);
         Console.WriteLine("Serial number:    {0}", module.SerialNumber);
-        Console.WriteLine("Options:          {0}", module.Options);
+        Console.WriteLine("Options:          {0}", module.Options == string.Empty ? "(none)" : module.Options);
         Console.WriteLine("Firmware:         {0}", module.FirmwareRevision);
         Console.WriteLine("Carrier FPGA:     {0}", module.GetFpgaVersion(0));
         Console.WriteLine("Board serial:     {0}", module.GetBoardSerialNumber(0));
