@@ -2076,7 +2076,7 @@ namespace Agilent.ModularInstruments.Core.Module
 		{
 			foreach (ICoreTrigger interrogate in Triggers)
 			{
-				if (("pxibackplanetrigger".Equals(interrogate.TriggerType.ToLower()))
+				if (("cardtocardtrigger".Equals(interrogate.TriggerType.ToLower()))
 					&& (trigger == interrogate.PxiTriggerSelect))
 					return interrogate;
 			}
@@ -2332,7 +2332,7 @@ namespace Agilent.ModularInstruments.Core.Module
 
 			using (TextWriter tw = new StreamWriter(tempPath + time + ".txt"))
 			{
-				var latchIdListSplit = GetSoftwareLatchNames().Split(',');
+				var latchIdListSplit = GetSoftwareLatchNames().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 				for (int i = 0; i < latchIdListSplit.Length; i++)
 				{
 					long val = ReadSoftwareLatchValue(latchIdListSplit[i]);

@@ -585,7 +585,7 @@ namespace Agilent.ModularInstruments.Core.Module
 		{
 			get
 			{
-				bool bResult = AnyPropertyChangePending;
+				bool bResult = base.AnyPropertyChangePending;
 				foreach (ICoreSettings res in TriggerResources)
 				{
 					bResult |= res.AnyPropertyChangePending;

@@ -32,9 +32,18 @@ namespace Agilent.ModularInstruments.Core.Module
         {
         }
 
+        /// <summary>
+        /// The LED bits of the carrier control register: a colour's bit 0 drives LedGreen and its
+        /// bit 1 LedRed.
+        /// </summary>
         protected override IBitField LedStatusBitField
         {
-            get { return null; }
+            get
+            {
+                Reg32 control = ((MockReg)CommonReg).GetRegCarrier(MockCarrierReg.Control);
+                return new RegField32(control.Name + ":Led", (int)ControlBF.LedGreen,
+                    (int)ControlBF.LedRed - (int)ControlBF.LedGreen + 1, control);
+            }
         }
 
         public override Type ModuleEventType
@@ -62,6 +71,33 @@ namespace Agilent.ModularInstruments.Core.Module
         public override void InitializeHardware()
         {
             CommonReg.ApplyAllRegs(ActiveDriver, true);
+        }
+
+        public override void ResetProperties()
+        {
+            base.ResetProperties();
+            ResetCommonProperties();
+        }
+
+        public override void ResetDefaultRegValues()
+        {
+            ResetCommonRegs();
+        }
+
+        public override bool AnyPropertyChangePending
+        {
+            get { return AnyPropertyChangePending_CommonProperties; }
+        }
+
+        public override void UpdateRegValues(bool ForceApply)
+        {
+            UpdateRegValues_CommomProperties(ForceApply);
+        }
+
+        public override void ApplyRegValuesToHw(bool ForceApply)
+        {
+            ApplyRegValuesToHw_CommonOnly(ForceApply);
+            ApplyRegValuesToHw(ActiveDriver, CommonReg, ForceApply);
         }
 
         public override void FinishConstruction()
@@ -99,7 +135,8 @@ namespace Agilent.ModularInstruments.Core.Module
     {
         CntrlStreamControl,
         CntrlStreamResume,
-        CntrlStreamStatus
+        CntrlStreamStatus,
+        Control
     }
 
     public enum CntrlStreamControlBF
@@ -110,7 +147,8 @@ namespace Agilent.ModularInstruments.Core.Module
 
     /// <summary>
     /// The common registers in the V2 layout, plus the carrier's control-stream registers at the
-    /// offsets RecordingBuffer labels (Control 0x04, Resume 0x1C, Write Done Count 0x3EC).
+    /// offsets RecordingBuffer labels (Control 0x04, Resume 0x1C, Write Done Count 0x3EC) and the
+    /// carrier control register with the front panel LED at 0x08.
     /// </summary>
     public class MockReg : CommonReg
     {
@@ -124,7 +162,8 @@ namespace Agilent.ModularInstruments.Core.Module
                 {
                     new RegDef((int)MockCarrierReg.CntrlStreamControl, 0x04, typeof(CntrlStreamControlBF)),
                     new RegDef((int)MockCarrierReg.CntrlStreamResume, 0x1C, null),
-                    new RegDef((int)MockCarrierReg.CntrlStreamStatus, 0x3EC, null)
+                    new RegDef((int)MockCarrierReg.CntrlStreamStatus, 0x3EC, null),
+                    new RegDef((int)MockCarrierReg.Control, 0x08, null)
                 }, typeof(MockCarrierReg), module.RegDriver, moduleName);
             factory.CreateBitFields(new[]
                 {

@@ -28,5 +28,13 @@ namespace Agilent.ModularInstruments.Core.Register
             // mStartBit 4, 0x3 becomes 0x30; bits outside mMask are dropped.
             return bitsToSet << mStartBit & mMask;
         }
+
+        /// <summary>
+        /// Writes the command value alone: the bits of earlier commands are not sent again.
+        /// </summary>
+        public override void Write(IRegDriver driver, int value)
+        {
+            mReg.Write32(driver, UpdateRegField(value));
+        }
     }
 }

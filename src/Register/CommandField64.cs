@@ -30,6 +30,14 @@ namespace Agilent.ModularInstruments.Core.Register
             return bits << mStartBit & mMask;
         }
 
+        /// <summary>
+        /// Writes the command value alone: the bits of earlier commands are not sent again.
+        /// </summary>
+        public override void Write(IRegDriver driver, int value)
+        {
+            mReg.Write64(driver, UpdateRegField(value));
+        }
+
         #endregion PubicMethods
     }
 }

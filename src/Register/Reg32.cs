@@ -51,9 +51,12 @@ namespace Agilent.ModularInstruments.Core.Register
             }
         }
 
+        /// <summary>
+        /// The shadow value, or the hardware's while DumpHW is set.
+        /// </summary>
         public override int Value32
         {
-            get { return Value; }
+            get { return DumpHW ? mDriver.RegRead(mOffset) : Value; }
             set { Value = value; }
         }
 

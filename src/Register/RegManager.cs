@@ -50,8 +50,21 @@ namespace Agilent.ModularInstruments.Core.Register
             return mGroups.TryGetValue(groupName, out registers) ? registers : null;
         }
 
+        /// <summary>
+        /// The register of that name in the group, or in any group for "*"; null if none.
+        /// </summary>
         public IRegister FindRegister(string groupName, string name)
         {
+            if (groupName == "*")
+            {
+                foreach (string group in mGroupNames)
+                {
+                    IRegister reg = FindRegister(group, name);
+                    if (reg != null)
+                        return reg;
+                }
+                return null;
+            }
             IRegister[] registers;
             if (!mGroups.TryGetValue(groupName, out registers))
                 return null;

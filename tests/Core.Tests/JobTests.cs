@@ -53,6 +53,33 @@ namespace Core.Tests
                 cardToCard.OutputPortSource = TriggerSource.Hardware4;
                 ((ICoreSettings)cardToCard).Apply();
                 Assert.Equal(7, s.Session.Memory[0x38] & 0xF);
+
+                cardToCard.PxiTriggerSelect = PxiTrigger.PxiTrigger3;
+                Assert.Same(cardToCard, m.GetPxiTrigger(PxiTrigger.PxiTrigger3));
+                Assert.Throws<InvalidParameterException>(() => m.GetPxiTrigger(PxiTrigger.PxiTrigger5));
+            }
+        }
+
+        [Fact]
+        public void ModuleApplyAndResetReachTheTriggers()
+        {
+            using (var s = new Started())
+            {
+                var m = s.Module;
+                ICoreTrigger trig1 = m.GetTrigger(0);
+                trig1.OutputPortSource = TriggerSource.Hardware3;
+                trig1.Threshold = 2.5;
+                m.Apply();
+                Assert.Equal(6, s.Session.Memory[0x2c] & 0xF);
+                // (2.5 V + 5 V) at 409 counts a volt.
+                Assert.Equal(3068, s.Session.Memory[0x20] & 0xFFF);
+                Assert.False(m.AnyRegSettingsDirty);
+
+                m.Reset();
+                Assert.Equal(TriggerSource.Off, trig1.OutputPortSource);
+                Assert.Equal(1.4, trig1.Threshold);
+                m.Apply();
+                Assert.Equal(0xF, s.Session.Memory[0x2c] & 0xF);
             }
         }
     }

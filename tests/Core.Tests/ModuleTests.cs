@@ -92,6 +92,34 @@ namespace Core.Tests
         }
 
         [Fact]
+        public void DebugLoopsAndDumpsReachTheHardware()
+        {
+            using (var s = new Started())
+            {
+                var m = s.Module;
+                m.SetValue("WRITELOOP", "Trig2Threshold,5,50,10");
+                Assert.Equal(45, s.Session.Memory[0x24]);
+                s.Session.Memory[0x24] = 0x55;
+                m.SetValue("READLOOP", "Trig2Threshold,3");
+                Assert.Equal(0x55, m.RegManager.FindRegister("Common", "Trig2Threshold").Value32);
+                Assert.ThrowsAny<Exception>(() => m.SetValue("READLOOP", "NoSuchRegister,1"));
+                m.ErrorQuery(out int code, out string message);
+                Assert.NotEqual(0, code);
+
+                // The dumps show the hardware, not the shadow.
+                s.Session.Memory[0x24] = 0x56;
+                Assert.Contains("Common.Trig2Threshold,0x00000056(86)", m.GetRegisterValues("Common"));
+                string prefix = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+                m.DumpLatchValues(prefix);
+                string file = Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(prefix) + "*.txt").Single();
+                string[] lines = File.ReadAllLines(file);
+                File.Delete(file);
+                Assert.StartsWith("Common.", lines[0]);
+                Assert.Contains("Common.Trig2Threshold=0x00000056(86)", lines);
+            }
+        }
+
+        [Fact]
         public void WaitForGeneratedUserEventAndTimer()
         {
             using (var s = new Started())
@@ -105,6 +133,25 @@ namespace Core.Tests
                 m.GenerateEvent(ModuleEvent.Timer2, 0.02);
                 Assert.True(m.WaitForEvent(ModuleEvent.Timer2, 2000));
                 Assert.Equal(200000, s.Session.Memory[0x54]);
+
+                // A command write carries its own bit only: no second user event.
+                m.ClearEvent(ModuleEvent.UserEvent);
+                m.RegisterRefresh();
+                Assert.Equal(1 << 3, s.Session.Memory[0]);
+                Assert.False(m.WaitForEvent(ModuleEvent.UserEvent, 100));
+            }
+        }
+
+        [Fact]
+        public void FrontPanelLedSetsTheGreenAndRedBits()
+        {
+            using (var s = new Started())
+            {
+                foreach (LedColors color in new[] { LedColors.Green, LedColors.Red, LedColors.Orange })
+                {
+                    s.Module.FrontPanelLed(color);
+                    Assert.Equal((int)color, s.Session.Memory[0x08] & 3);
+                }
             }
         }
 
