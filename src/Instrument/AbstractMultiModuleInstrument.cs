@@ -171,10 +171,10 @@ namespace Agilent.ModularInstruments.Core.Instrument
                     identification.Append(string.Format("{0} in slot {1}:", module.ModelNumber, module.Slot)).Append("\r\n");
                     identification.Append(module.IdentificationInformation).Append("\r\n");
                 }
-                // Only the final '\n' is removed, so the text keeps a trailing '\r'.
+                // The final "\r\n" is removed.
                 if (identification.Length > 0)
                 {
-                    identification.Length -= 1;
+                    identification.Length -= 2;
                 }
                 return identification.ToString();
             }

@@ -1429,7 +1429,7 @@ namespace Agilent.ModularInstruments.Core.Module
 			}
 			set
 			{
-				throw new NotImplementedException("Non-master modules do not implement register recording recordingControl.");
+				MasterRecordingControl.Record = value;
 			}
 		}
 
@@ -1464,38 +1464,55 @@ namespace Agilent.ModularInstruments.Core.Module
 		{
 			get
 			{
-				throw new NotImplementedException("Non-master modules do not implement register recording recordingControl.");
+				MemoryStream text = new MemoryStream();
+				MasterRecordingControl.Copy().Print(new StreamWriter(text));
+				return Encoding.UTF8.GetString(text.ToArray());
 			}
 		}
 
 		public virtual void RegisterRecordingClear()
 		{
-			throw new NotImplementedException("Non-master modules do not implement register recording recordingControl.");
+			MasterRecordingControl.Clear();
 		}
 
 		public virtual void RegisterRecordingSave(string path)
 		{
-			throw new NotImplementedException("Non-master modules do not implement register recording control.");
+			using (Stream stream = File.Create(path))
+				MasterRecordingControl.Save(stream);
 		}
 
 		public virtual void RegisterRecordingLoad(string path)
 		{
-			throw new NotImplementedException("Non-master modules do not implement register recording control.");
+			using (Stream stream = File.OpenRead(path))
+				MasterRecordingControl.Load(stream);
 		}
 
 		public virtual void RegisterRecordingStart(int iterations, int timeout)
 		{
-			throw new NotImplementedException("Non-master modules do not implement register recording recordingControl.");
+			MasterRecordingControl.Start(iterations, timeout);
 		}
 
 		public virtual void RegisterRecordingStop()
 		{
-			throw new NotImplementedException("Non-master modules do not implement register recording recordingControl.");
+			MasterRecordingControl.Abort();
 		}
 
 		public virtual RecordingStatus RegisterRecordingWaitUntilDone(int timeout, out int currentIteration)
 		{
-			throw new NotImplementedException("Non-master modules do not implement register recording recordingControl.");
+			return MasterRecordingControl.WaitUntilFinished(timeout, out currentIteration, out int status);
+		}
+
+		/// <summary>
+		/// The module's recording control: only a master module has one.
+		/// </summary>
+		private IRecordingControl MasterRecordingControl
+		{
+			get
+			{
+				if (RecordingControl == null)
+					throw new NotImplementedException("Non-master modules do not implement register recording control.");
+				return RecordingControl;
+			}
 		}
 		#endregion // Register recording
 

@@ -123,6 +123,8 @@ namespace Agilent.ModularInstruments.Core.Recording
 					throw new InternalApplicationException("Cannot start register recording while playing");
 				}
 				mControlStreamEnable.Write(1);
+				if (value)
+					Clear();
 				mMasterDriver.Record = value;
 
 				mStatus = value ? RecordingStatus.Recording : RecordingStatus.Off;
@@ -653,6 +655,8 @@ namespace Agilent.ModularInstruments.Core.Recording
 								mLogger.LogAppend(new LoggingEvent(LogLevel.Info, "SendWorkerThread ({0}) aborting", buffer.StreamCompleteValue));
 								return;
 							}
+							if (!iterforever && mCurrentIteration == iterations)
+								break;
 							// The cap keeps the counter from overflowing when running forever.
 							if (mCurrentIteration < int.MaxValue)
 								mCurrentIteration++;

@@ -188,6 +188,50 @@ namespace Core.Tests
                 Assert.Equal(RecordingStatus.Complete, recording.WaitUntilFinished(2000, out int iteration, out int status));
                 Assert.Equal(0x55, s.Session.In32(11, 0x24));
                 Assert.Equal(new[] { 8, 7 }, s.Session.MoveIn32(11, 0x40, 2));
+
+                // Recording again starts a new recording; three iterations report three.
+                recording.Record = true;
+                s.Module.WriteRegister(0xF000, 1, true);
+                recording.SetMainSectionIndex();
+                s.Module.WriteRegister(0xF004, 2, true);
+                recording.SetEndSectionIndex();
+                s.Module.WriteRegister(0xF008, 3, true);
+                recording.Record = false;
+                IRecordingBuffer buffer = s.Module.RecordingDriver.RecordingBuffer;
+                // A new recording opens by zeroing the write done count (0x3EC).
+                Assert.Equal(new[] { 0x3EC >> 2, 0, 0xF000 >> 2, 1, 0xF004 >> 2, 2, 0xF008 >> 2, 3 }, buffer.Buffer.Take(buffer.BufferIndex));
+                recording.Start(3, 2000);
+                Assert.Equal(RecordingStatus.Complete, recording.WaitUntilFinished(2000, out iteration, out status));
+                Assert.Equal(3, iteration);
+            }
+        }
+
+        [Fact]
+        public void ModuleRecordsSavesLoadsAndPlaysBack()
+        {
+            using (var s = new Started())
+            {
+                var m = s.Module;
+                string path = Path.GetTempFileName();
+                try
+                {
+                    m.RegisterRecordingClear();
+                    m.RegisterRecordingEnabled = true;
+                    m.WriteRegister(0xF500, 0x5A, true);
+                    m.RegisterRecordingEnabled = false;
+                    Assert.NotEqual(0x5A, s.Session.In32(11, 0xF500));
+                    Assert.Contains("Data: 0x0000005a", m.RegisterRecordingBuffer);
+                    m.RegisterRecordingSave(path);
+                    m.RegisterRecordingClear();
+                    m.RegisterRecordingLoad(path);
+                    m.RegisterRecordingStart(1, 2000);
+                    Assert.Equal(RecordingStatus.Complete, m.RegisterRecordingWaitUntilDone(2000, out int iteration));
+                    Assert.Equal(0x5A, s.Session.In32(11, 0xF500));
+                }
+                finally
+                {
+                    File.Delete(path);
+                }
             }
         }
     }

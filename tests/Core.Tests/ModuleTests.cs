@@ -297,6 +297,7 @@ namespace Core.Tests
             {
                 var instrument = new TwoModuleInstrument(new IModule[] { a.Module, null, b.Module });
                 Assert.Equal("MY2,MY1", instrument.SerialNumber);
+                Assert.EndsWith("M0001A,MY1,1.0.0.0", instrument.IdentificationInformation);
                 Assert.Same(a.Module, instrument.GetModule("M0001A"));
                 Assert.Throws<InvalidParameterException>(() => a.Module.GenerateEvent(ModuleEvent.Timer, 500.0));
                 instrument.ErrorQuery(out int code, out string message);
