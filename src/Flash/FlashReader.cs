@@ -48,6 +48,7 @@ namespace Agilent.ModularInstruments.Core.Flash
 
             //allocate memory
             byte[] dataRead = new byte[numberOfBytes];
+            uint bytesRead = numberOfBytes;
             uint currentBufferOffset = 0;
             uint flashBufSize = mFlash.FlashBufSize_Bytes;
 
@@ -73,9 +74,8 @@ namespace Agilent.ModularInstruments.Core.Flash
                     flashReadStartAddress);
             }
 
-            // By this point numberOfBytes holds only the final chunk, so the position advances by
-            // that remainder and not by the full request.
-            mFMR.IncNextRegionReadWriteAddress(numberOfBytes);
+            // The position advances by the whole request, every chunk included.
+            mFMR.IncNextRegionReadWriteAddress(bytesRead);
 
             return dataRead;
         }

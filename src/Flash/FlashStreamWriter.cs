@@ -22,7 +22,7 @@ namespace Agilent.ModularInstruments.Core.Flash
         /// <exception cref="PlxDeviceException">{ EXCepetion thrown on Stream/Flash failures.</exception>
         public virtual void Write(byte[] data)
         {
-            WriteEnforcing64bitAlignment(data, 0, data.Length);
+            FlashStream_Static.WriteEnforcing64bitAlignment(mFMR, data, 0, data.Length);
         }
 
 

@@ -14,6 +14,7 @@ namespace Agilent.ModularInstruments.Core.Flash
         {
             AbstractFlash flash = mFMR.Flash;
             UInt32 flashAbsoluteAddr = mFMR.NextFlashReadWriteAddr;
+            UInt32 bytesRead = numberOfBytes;
  
             // DMA transfers need 8-byte multiples and always land at array index 0. A misaligned
             // length or a nonzero offset goes through a padded temporary array. For example, 13
@@ -76,7 +77,7 @@ namespace Agilent.ModularInstruments.Core.Flash
               
             }
             // verified in the ReadFlashBuf above.
-            mFMR.IncNextRegionReadWriteAddress(numberOfBytes);
+            mFMR.IncNextRegionReadWriteAddress(bytesRead);
 
         }
 

@@ -31,7 +31,7 @@ namespace Agilent.ModularInstruments.Core.Flash
             // Moves the position directly with no forward-only check, then writes with the same
             // 64-byte alignment as streaming writes.
             mFMR.SetRegionAddress(startAddr_regionBased);
-            WriteEnforcing64bitAlignment(data, startIndex, numBytes);
+            FlashStream_Static.WriteEnforcing64bitAlignment(mFMR, data, startIndex, numBytes);
         }
     }
 }

@@ -180,7 +180,7 @@ namespace Agilent.ModularInstruments.Core.Fpga
                             // Pads the FF run so the data after it starts on a 4-byte boundary.
                             // For example, xbfIndex 18 gives 2, so bytes 18 and 19 become FF and
                             // the data resumes at 20.
-                            int numBytesToAlignFakeFFonNext4Byte = 4 - (xbfIndex % 4);
+                            int numBytesToAlignFakeFFonNext4Byte = (4 - (xbfIndex % 4)) % 4;
                             if (numBytesToAlignFakeFFonNext4Byte != 0)
                             {
                                 for (int iFake = 0; iFake < numBytesToAlignFakeFFonNext4Byte; iFake++)
@@ -198,8 +198,11 @@ namespace Agilent.ModularInstruments.Core.Fpga
                                 // 0. The bytes overwritten by the padding are read again after it.
                                 br.BaseStream.Seek(xbfIndex, SeekOrigin.Begin);
                                 xbfIndex += numBytesToAlignFakeFFonNext4Byte;
-                                // we are going to get the rest of the block written
-                                Buffer.BlockCopy(br.ReadBytes(kDataSize - xbfIndex), 0, data, xbfIndex, kDataSize - xbfIndex);
+                                // we are going to get the rest of the block written; a file that
+                                // ends within the block gives less, and the block ends with it.
+                                byte[] rest = br.ReadBytes(kDataSize - xbfIndex);
+                                Array.Resize(ref data, xbfIndex + rest.Length);
+                                Buffer.BlockCopy(rest, 0, data, xbfIndex, rest.Length);
                             }
                             // Swapping starts after the sync run so the FF header bytes are left
                             // in place.

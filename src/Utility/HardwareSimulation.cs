@@ -53,7 +53,7 @@ namespace Agilent.ModularInstruments.Core.Utility
 
         /// <summary>
         /// A command word written to either CMD register runs the matching flash handler; the
-        /// carrier handler takes its word count from CARRIER_FLASH_LEN_ADDRESS plus one.
+        /// carrier handler takes its byte count less one from CARRIER_FLASH_LEN_ADDRESS.
         /// </summary>
         public const int PLUGIN_FLASH_CMD_ADDRESS = 1012;
         public const int CARRIER_FLASH_LEN_ADDRESS = 1016;
@@ -335,7 +335,7 @@ namespace Agilent.ModularInstruments.Core.Utility
                                     }
                                     break;
                                 case CARRIER_FLASH_CMD_ADDRESS:
-                                    // The carrier handler reads its word count from a separate
+                                    // The carrier handler reads its length from a separate
                                     // register; the plug-in handler uses a fixed count.
                                     SimulateCarrierFlash(session, val, CARRIER_FLASH_LEN_ADDRESS);
                                     break;
@@ -541,7 +541,8 @@ namespace Agilent.ModularInstruments.Core.Utility
 
             int flashAddress = (int) (flashCmdAddress & 0x0FFFFFFF);
 
-            int len = session.Memory[flashLenAddress] + 1;
+            // The length register holds the byte count less one; the transfer moves whole words.
+            int len = (session.Memory[flashLenAddress] + 4) / 4;
 
             switch ((uint) cmd)
             {
@@ -610,9 +611,9 @@ namespace Agilent.ModularInstruments.Core.Utility
                 case 6:
                     {
                         var buffer = new[] {0};
-                        // Address 258 plus 0, 2, 4 or 6 selects one of four fixed reply words; any
-                        // other address replies 0.
-                        switch (flashAddress - 258)
+                        // ID code 0x202 plus 0, 2, 4 or 6 selects one of four fixed reply words;
+                        // any other address replies 0.
+                        switch (flashAddress - 0x202)
                         {
                             case 0:
                                 buffer[0] = 258;

@@ -5,13 +5,16 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using Agilent.ModularInstruments.Common.IO;
 using Agilent.ModularInstruments.Core.ABus;
 using Agilent.ModularInstruments.Core.Board;
 using Agilent.ModularInstruments.Core.FileSystem;
 using Agilent.ModularInstruments.Core.Flash;
 using Agilent.ModularInstruments.Core.Fpga;
 using Agilent.ModularInstruments.Core.Instrument;
+using Agilent.ModularInstruments.Core.Module;
 using Agilent.ModularInstruments.Core.Recording;
+using Agilent.ModularInstruments.Core.Secure;
 using Agilent.ModularInstruments.Core.Status;
 using Agilent.ModularInstruments.Core.DspLib;
 using Xunit;
@@ -32,6 +35,83 @@ namespace Core.Tests
                 Assert.Equal("calibrated on bench 3", rig.Files.ReadFlashFileAsString(FlashRig.NotesFile));
                 Assert.Equal(blob, rig.Files.ReadFlashFileAsBinary(FlashRig.BinaryFile));
                 Assert.Equal(8192, rig.Files.FileSize(FlashRig.NotesFile));
+            }
+        }
+
+        private class ReloadingModule : MockModule
+        {
+            public ReloadingModule(ISession session) : base(session, null)
+            {
+            }
+
+            public SecureSettings ReloadSecureSettings()
+            {
+                return (SecureSettings)CreateSecureSettings();
+            }
+        }
+
+        [Fact]
+        public void FlashIdIsStableAndSecureSettingsReloadValidWithIt()
+        {
+            var module = new ReloadingModule(new MockSession((short)ModuleNameDeviceID.M0001A_MockModule, 3));
+            try
+            {
+                module.Initialize();
+                long id = module.GetFlashID(0);
+                Assert.NotEqual(0, id);
+                Assert.Equal(id, module.GetFlashID(0));
+                var settings = (SecureSettings)module.SecureSettings;
+                settings.PendingAssetNumber = "ASSET-7";
+                settings.Write(SecureWriteType.UserChange, string.Empty);
+
+                SecureSettings reloaded = module.ReloadSecureSettings();
+                Assert.True(reloaded.IsValid);
+                Assert.Equal("ASSET-7", reloaded.AssetNumber);
+            }
+            finally
+            {
+                module.Close();
+            }
+        }
+
+        [Fact]
+        public void CarrierStringFilesReadBackWhatWasLastWritten()
+        {
+            using (var s = new Started())
+            {
+                IFlashFileSystem files = s.Module.GetBoard(CommonBoardIndex.Carrier).FileSystem;
+                files.WriteFlashFile((int)CarrierFlashFileName.CarrierSparePages, "Calibrated 2024-05 on bench 3");
+                files.WriteFlashFile((int)CarrierFlashFileName.SlugFactoryConfig, "cfg=1;gain=2");
+                Assert.Equal("cfg=1;gain=2", files.ReadFlashFileAsString((int)CarrierFlashFileName.SlugFactoryConfig));
+                Assert.Equal("Calibrated 2024-05 on bench 3", files.ReadFlashFileAsString((int)CarrierFlashFileName.CarrierSparePages));
+            }
+        }
+
+        [Fact]
+        public void ReadsOverSeveralBufferLoadsAndUnalignedShortWritesKeepTheirPlace()
+        {
+            using (var s = new Started())
+            {
+                AbstractFlash flash = s.Module.GetBoard(CommonBoardIndex.Carrier).Flash;
+                int block = (int)FlashBlocks.UserBlockNum;
+                byte[] data = Enumerable.Range(0, 6100).Select(i => (byte)(i % 251)).ToArray();
+                new FlashWriter(flash, (uint)block, 1).Write(0, data);
+
+                var stream = new FlashStream(flash, block, 1, FileAccess.Read);
+                byte[] back = new byte[6000];
+                stream.Read(back, 0, 1000);
+                stream.Read(back, 1000, 5000);
+                Assert.Equal(6000, stream.Position);
+                Assert.Equal(data.Take(6000), back);
+
+                var reader = new FlashReader(flash, (uint)block, 1);
+                reader.Read(0, 5000);
+                reader.Read(100, out byte[] next);
+                Assert.Equal(data.Skip(5000).Take(100), next);
+
+                byte[] eight = { 1, 2, 3, 4, 5, 6, 7, 8 };
+                new FlashWriter(flash, (uint)block, 1).Write(1300, eight);
+                Assert.Equal(eight, reader.Read(1300, 8));
             }
         }
 
@@ -99,11 +179,11 @@ namespace Core.Tests
 
     public class BitFileTests
     {
-        internal static byte[] MakeBitFile(int payload)
+        internal static byte[] MakeBitFile(int payload, string design = "design.ncd;UserID=0xFFFFFFFF")
         {
             var ms = new MemoryStream();
             ms.Write(new byte[] { 0, 9, 0x0f, 0xf0, 0x0f, 0xf0, 0x0f, 0xf0, 0x0f, 0xf0, 0, 0, 1 });
-            foreach (var (key, text) in new[] { ('a', "design.ncd;UserID=0xFFFFFFFF"), ('b', "6slx45tfgg484"), ('c', "2013/05/01"), ('d', "15:43:00") })
+            foreach (var (key, text) in new[] { ('a', design), ('b', "6slx45tfgg484"), ('c', "2013/05/01"), ('d', "15:43:00") })
             {
                 ms.WriteByte((byte)key);
                 ms.WriteByte(0);
@@ -119,45 +199,61 @@ namespace Core.Tests
             return ms.ToArray();
         }
 
-        [Fact]
-        public void HeaderParsesAndPayloadStreamsInChunksWithEachSwapping()
+        private static byte Reverse8(byte b)
         {
-            byte[] file = MakeBitFile(20000);
-            XilinxBitFile.ParseBitFileInfo(file, out string a, out string b, out string c, out string d, out int e);
+            int r = 0;
+            for (int i = 0; i < 8; i++)
+                r |= ((b >> i) & 1) << (7 - i);
+            return (byte)r;
+        }
+
+        /// <summary>
+        /// The bytes as each swapping leaves them: 16-bit words bit-reversed, or 32-bit words
+        /// byte-reversed.
+        /// </summary>
+        private static IEnumerable<byte> Swapped(byte[] data, DataSwapping swapping)
+        {
+            int size = swapping == DataSwapping.Endian32bitSwap ? 4 : 2;
+            for (int i = 0; i < data.Length; i += size)
+            {
+                byte[] word = data.Skip(i).Take(size).Reverse().ToArray();
+                foreach (byte b in swapping == DataSwapping.Endian32bitSwap ? word : word.Select(Reverse8))
+                    yield return b;
+            }
+        }
+
+        [Fact]
+        public void HeaderParsesAndDataStreamsFromTheSyncWordAsEachSwappingAsks()
+        {
+            XilinxBitFile.ParseBitFileInfo(MakeBitFile(20000), out string a, out string b, out string c, out string d, out int e);
             Assert.Equal(new[] { "design.ncd", "6slx45tfgg484", "2013/05/01", "15:43:00" }, new[] { a, b, c, d });
             Assert.Equal(20000, e);
 
-            int sync = Array.IndexOf(file, (byte)0xAA) - 4;
-            foreach (DataSwapping swapping in Enum.GetValues(typeof(DataSwapping)))
+            // The sync word unaligned, aligned, and in a file shorter than one 8 KiB chunk.
+            foreach (byte[] file in new[] { MakeBitFile(20000), MakeBitFile(20000, "aligned.ncd;UserID=0x00FFFFFFFF"), MakeBitFile(700) })
             {
-                var chunks = new List<(byte[] data, bool last)>();
-                int total = -1;
-                Exception error = null;
-                using (var done = new ManualResetEventSlim())
+                int sync = Array.IndexOf(file, (byte)0xAA);
+                foreach (DataSwapping swapping in Enum.GetValues(typeof(DataSwapping)))
                 {
-                    XilinxBitFile.WriteBitFileInThread(new BinaryReader(new MemoryStream(file)), swapping,
-                        (data, last) => chunks.Add(((byte[])data.Clone(), last)), null, null,
-                        (n, t, ex) => { total = n; error = ex; done.Set(); }, "test");
-                    Assert.True(done.Wait(5000));
+                    var streamed = new List<byte>();
+                    bool last = false;
+                    Exception error = null;
+                    using (var done = new ManualResetEventSlim())
+                    {
+                        XilinxBitFile.WriteBitFileInThread(new BinaryReader(new MemoryStream(file)), swapping,
+                            (data, isLast) => { streamed.AddRange(data); last = isLast; }, null, null,
+                            (n, t, ex) => { error = ex; done.Set(); }, "test");
+                        Assert.True(done.Wait(5000));
+                    }
+                    Assert.Null(error);
+                    Assert.True(last);
+                    // Swapping pads the sync's FF run so the data after it is 4-byte aligned.
+                    int pad = swapping == DataSwapping.None ? 0 : (4 - sync % 4) % 4;
+                    byte[] tail = file.Skip(sync).ToArray();
+                    var expected = file.Take(sync).Concat(Enumerable.Repeat((byte)0xFF, pad))
+                        .Concat(swapping == DataSwapping.None ? tail : Swapped(tail, swapping));
+                    Assert.Equal(expected, streamed);
                 }
-                Assert.Null(error);
-                // Swapping pads the data after the sync out to a 4-byte boundary.
-                int pad = swapping == DataSwapping.None ? 0 : 4 - (sync + 4) % 4;
-                Assert.Null(error);
-                Assert.Equal(new[] { 8192, 8192, file.Length + pad - 16384 }, chunks.Select(x => x.data.Length).ToArray());
-                Assert.Equal(new[] { false, false, true }, chunks.Select(x => x.last).ToArray());
-                Assert.Equal(file.Length + pad, total);
-                byte[] first = chunks[0].data;
-                Assert.Equal(file.Take(sync).ToArray(), first.Take(sync).ToArray());
-                // The first word after the sync, as each swapping leaves it.
-                int w = Array.IndexOf(first, (byte)(swapping == DataSwapping.None ? 0xAA : 0x66), sync);
-                byte[] word = first.Skip(w).Take(4).ToArray();
-                if (swapping == DataSwapping.None)
-                    Assert.Equal(new byte[] { 0xAA, 0x99, 0x55, 0x66 }, word);
-                else if (swapping == DataSwapping.Endian32bitSwap)
-                    Assert.Equal(new byte[] { 0x66, 0x55, 0x99, 0xAA }, word);
-                else
-                    Assert.Equal(new byte[] { 0x99, 0x55, 0x66, 0xAA }, first.Skip(Array.IndexOf(first, (byte)0x99, sync)).Take(4).ToArray());
             }
         }
     }
