@@ -246,7 +246,6 @@ namespace Agilent.ModularInstruments.Core.DspLib
                 if (s1[n].im == 0 && s1[n].re < 0)
                     throw new Exception("Gain too high.");
                 s1[n] = -s1[n].Sqrt();
-                s1[n].im = Math.Abs(s1[n].im);
             }
             zsel = zsel0;
             top = top0;

@@ -107,8 +107,9 @@ namespace Agilent.ModularInstruments.Core.DspLib
                    p += i;
 	        }
 
-	        // An even number of terms means n is zero at x=1, so x+1 divides it.
-	        if (0 == (m & 1)) 
+	        // An even number of terms means n is zero at x=1, so x+1 divides it; x+1 itself is
+	        // irreducible.
+	        if (0 == (m & 1) && p > 1)
                 return false;
 
 	        ulong b = 2;
@@ -209,7 +210,7 @@ namespace Agilent.ModularInstruments.Core.DspLib
                     m = !m;
 	        }
 
-	        if (m)
+	        if (m && p > 1)
                 return false;
 
 	        UIntArb b = (UIntArb)2;

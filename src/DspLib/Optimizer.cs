@@ -134,19 +134,19 @@ namespace Agilent.ModularInstruments.Core.DspLib
         /// <param name="tolerance">Solving tolerance for ending criteria.</param>
         /// <returns>Cost as a result of the minimization.</returns>
         public static double Minimize(Cost function, ref double[] variables, object constants, double delta, Random rnd, double tolerance) {
-            // The shift below uses column 1, so variables needs at least two entries.
             int ndim = variables.Length;
             int mpts = ndim + 1;
             double[,] p = simplex(ndim, rnd);
 
             // Moves vertex 0 to the origin in the first two coordinates, so after scaling vertex 0
             // lands exactly on the initial guess.
-            double xx = p[0, 0], yy = p[0, 1];
+            double xx = p[0, 0], yy = ndim > 1 ? p[0, 1] : 0.0;
             int i,j;
             for (i = 0; i < mpts; i++) // shift the simplex, so its center is at the initial guess
             {
                 p[i, 0] -= xx;
-                p[i, 1] -= yy;
+                if (ndim > 1)
+                    p[i, 1] -= yy;
             }
 
             for (i = 0; i < mpts; i++) // now scale it by delta

@@ -237,7 +237,7 @@ namespace Agilent.ModularInstruments.Core.DspLib
 		{
 			// Surrounding whitespace and leading zeros are removed before the digits are split
 			// into words.
-			string s=str.Trim().TrimStart('0');
+			string s=str.Trim().TrimStart('0').PadLeft(1,'0');
 			int l=s.Length;
 			int c=16;
 			// Each word takes 16 hex digits, counted from the right. For example, an 18-digit
@@ -266,7 +266,7 @@ namespace Agilent.ModularInstruments.Core.DspLib
 			// Words are printed most significant first, each padded to 16 digits. Leading zeros
 			// are then removed from the joined string.
 			for(i=0;i<mArray.Length;i++) s=mArray[i].ToString("x16")+s;
-			return s.TrimStart('0');
+			return s.TrimStart('0').PadLeft(1,'0');
 		}
 	}
 }

@@ -272,7 +272,7 @@ namespace Agilent.ModularInstruments.Core.DspToolbox
                 Directory.CreateDirectory(dirname);
             }
 
-            using (TextWriter writer = new StreamWriter(dirname + @"\" + filename))
+            using (TextWriter writer = new StreamWriter(Path.Combine(dirname, filename)))
             {
                 for (int x = 0; x < data.Length; x++)
                 {
@@ -289,7 +289,7 @@ namespace Agilent.ModularInstruments.Core.DspToolbox
                 Directory.CreateDirectory(dirname);
             }
 
-            using (TextWriter writer = new StreamWriter(dirname + @"\" + filename))
+            using (TextWriter writer = new StreamWriter(Path.Combine(dirname, filename)))
             {
                 for (int x = 0; x < data.Length; x++)
                 {

@@ -96,11 +96,11 @@ namespace Agilent.ModularInstruments.Core.Instrument
             set
             {
                 IList<FixtureLossTable.FrequencyOffsetPair> ffsets;
-                // Only cached names can be made active; switching tables leaves mValidLastList as
-                // it is.
+                // Only cached names can be made active; switching tables drops the last list.
                 if (this.mTableCache.TryGetValue(value, out ffsets))
                 {
                     this.mActivePowerTable = ffsets;
+                    this.mValidLastList = false;
                     this.mIdentification = value;
 
                     if (this.Enabled)
@@ -441,14 +441,14 @@ namespace Agilent.ModularInstruments.Core.Instrument
                 return false;
             }
             // Repeated requests within 1 Hz of the last start and step, with the same count, get
-            // the stored array rather than the caller's.
+            // a copy of the stored array rather than the caller's.
             if (this.mValidLastList
                 && (this.mLastFlatnessList != null)
                 && (Math.Abs(this.mLastListStartFrequency - startFrequency) < 1.0)
                 && (Math.Abs(this.mLastListFrequencyStep - frequencyStep) < 1.0)
                 && (this.mLastListNumPoints == nPoints))
             {
-                flatnessArray = this.mLastFlatnessList;
+                flatnessArray = this.mLastFlatnessList.Clone();
                 return true;
             }
             // Sizes the output to nPoints when lengths differ, and the new array goes back through

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using Agilent.ModularInstruments.Core.DspLib;
 using Xunit;
 using Toolbox = Agilent.ModularInstruments.Core.DspToolbox.DspToolbox;
@@ -137,6 +139,18 @@ namespace Core.Tests
             Assert.Equal(-1.0, -tf[1].Coef[0] / tf[1].Coef[1], 9);
             double[] mag = Filt.MagResp(ef, pf, 0, 0, 0, 1, 2);
             Assert.Equal(-10 * Math.Log10(2), mag[1], 9);
+
+            // A 2nd-order Butterworth ladder at gain 0.5 keeps its poles: s^2 + 1.414s + 1.
+            double h = Math.Sqrt(0.5);
+            ef = new[] { new Complex(1, 0), new Complex(-h, h), new Complex(-h, -h) };
+            net = Filt.LadderSynth(ef, new[] { new Complex(1, 0) }, 50, 0.5, ref top, ref zsel, ref rsel, 0, 1, 0, new double[8]);
+            Poly den = Filt.XferFn(net, 1, 1)[1];
+            Assert.Equal(1.0, den.Coef[0] / den.Coef[2], 9);
+            Assert.Equal(Math.Sqrt(2), den.Coef[1] / den.Coef[2], 9);
+            // At DC the series inductor shorts and the shunt capacitor opens: the transducer
+            // gain is 4 Rs Rl / (Rs + Rl)^2 between the source and load resistors.
+            double rs = net.First(c => c.rlc == 1).val, rl = net.Last(c => c.rlc == 1).val;
+            Assert.Equal(0.5, 4 * rs * rl / ((rs + rl) * (rs + rl)), 9);
         }
 
         [Fact]
@@ -178,6 +192,10 @@ namespace Core.Tests
             Assert.Equal(3, cost, 6);
             Assert.Equal(1, v[0], 3);
             Assert.Equal(-2, v[1], 3);
+
+            double[] x = { 0 };
+            Assert.Equal(1, Optimizer.Minimize((u, k) => (u[0] - 2) * (u[0] - 2) + 1, ref x, null, 1.0, null, 1e-12), 6);
+            Assert.Equal(2, x[0], 3);
         }
 
         [Fact]
@@ -186,6 +204,11 @@ namespace Core.Tests
             // x^4+x+1 is irreducible; x^4+x^2+1 = (x^2+x+1)^2 is not.
             Assert.True(BinPoly.Irreducable(0x13UL));
             Assert.False(BinPoly.Irreducable(0x15UL));
+            // x+1 is irreducible; x^8+1 = (x+1)^8 is not; x^8+x^4+x^3+x+1 is.
+            Assert.True(BinPoly.Irreducable(0x3UL));
+            Assert.True(BinPoly.Irreducable((UIntArb)3));
+            Assert.False(BinPoly.Irreducable(0x101UL));
+            Assert.True(BinPoly.Irreducable(0x11BUL));
             Assert.Equal(3UL, BinPoly.Mult(2UL, 8UL, 0x13UL));
             Assert.Equal(7UL, BinPoly.Gcd(0x15UL, 0x7UL ^ (0x7UL << 1)));
 
@@ -195,6 +218,8 @@ namespace Core.Tests
             Assert.Equal(127, big.Degree());
             Assert.True(BinPoly.Irreducable(big));
             Assert.True(BinPoly.Mod((UIntArb)1 << 127, big) == (UIntArb)3);
+            Assert.True(new UIntArb("0") == 0);
+            Assert.Equal("0", new UIntArb("0").ToString());
         }
 
         [Fact]
@@ -232,6 +257,21 @@ namespace Core.Tests
             Complex v = Toolbox.Interpolate(c, 8.5, 3);
             Assert.Equal(8.5 * 8.5 * 8.5 - 17, v.re, 9);
             Assert.Equal(-v.re, v.im, 9);
+        }
+
+        [Fact]
+        public void WriteDataToFileWritesInsideTheFolderItMakes()
+        {
+            string folder = @"C:\tmp";
+            try
+            {
+                Toolbox.WriteDataToFile("d.txt", new[] { 1.5, -2.0 });
+                Assert.Equal(new[] { "1.5", "-2" }, File.ReadAllLines(Path.Combine(folder, "d.txt")));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         private class RoundedComparer : System.Collections.Generic.IEqualityComparer<double>

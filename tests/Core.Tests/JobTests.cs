@@ -384,6 +384,19 @@ namespace Core.Tests
             double half = Math.Pow(10, -6.0 / 20), quarter = Math.Pow(10, -12.0 / 20);
             double[] expected = { 1.0, (1 + half) / 2, half, (half + quarter) / 2, quarter };
             Assert.Equal(expected.Select(x => Math.Round(x / half, 9)), ((Complex[])flatness).Select(c => Math.Round(c.re, 9)));
+
+            // A repeated request hands out a fresh array each time, and a table switch drops the
+            // last list.
+            Assert.True(table.GetOffsetList(1e9, 0.5e9, 5, ref flatness));
+            ((Complex[])flatness)[0].re = 99;
+            Assert.True(table.GetOffsetList(1e9, 0.5e9, 5, ref flatness));
+            Assert.Equal(1.0 / half, ((Complex[])flatness)[0].re, 9);
+            table.SetTable("flat", new[] { 1e9, 3e9 }, new[] { 0.0, 0.0 });
+            table.TableName = "cable";
+            Assert.True(table.GetOffsetList(1e9, 0.5e9, 5, ref flatness));
+            table.TableName = "flat";
+            Assert.True(table.GetOffsetList(1e9, 0.5e9, 5, ref flatness));
+            Assert.All((Complex[])flatness, c => Assert.Equal(1.0, c.re, 9));
         }
     }
 }
