@@ -1,2 +1,4 @@
-// A namespace that BoardPlugIn.cs imports and uses nothing from; declared so the import resolves.
+/*
+ * A namespace that BoardPlugIn.cs imports and uses nothing from; declared so the import resolves.
+ */
 namespace Agilent.ModularInstruments.Core.IO { }

@@ -1,5 +1,7 @@
-// Namespaces that BitFile.cs and XilinxBitFile.cs import and use nothing from; declared so the
-// imports resolve.
+/*
+ * Namespaces that BitFile.cs and XilinxBitFile.cs import and use nothing from; declared so the
+ * imports resolve.
+ */
 namespace Agilent.ModularInstruments.Core.Utility.Arrays { }
 namespace Agilent.ModularInstruments.Core.Driver.IO { }
 namespace Agilent.ModularInstruments.Core.Driver.NonStandard { }

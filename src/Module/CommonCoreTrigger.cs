@@ -330,7 +330,7 @@ namespace Agilent.ModularInstruments.Core.Module
 		/// Maps a TriggerSource enumeration to an integer value the hardware uses to
 		/// source a trigger from.
 		/// </summary>
-		/// <param name="source">Which signal the trigger should be sourced from such as Immediate, Bus, Software1-2, Hardware1-3</param>
+		/// <param name="source">Which signal the trigger should be sourced from such as Immediate, Bus, Software1-2, Hardware1-4 or Off</param>
 		/// <returns>Integer value corresponding to the source that accepts a sepcific TriggerSource enumeration and outputs a selection.</returns>
 		protected static Int32 CommonTriggerSourceToSelect(Trigger.TriggerSource source)
 		{

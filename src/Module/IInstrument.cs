@@ -1,3 +1,7 @@
+/*
+ * Defines the contract of an instrument: identity, life cycle, settings, self test, error queue
+ * and its modules, with the hardware event that it raises, its service and the event arguments.
+ */
 namespace Agilent.ModularInstruments.Core
 {
     public delegate void HardwareEventHandler(IModule module, IHardwareEventArgs args);

@@ -1,13 +1,13 @@
+/*
+ * The production service of a module: registers, analog bus, FPGA, software latches, recording,
+ * driver log, boards, file system, triggers, licences and key/value settings.
+ */
 using System;
 using Agilent.ModularInstruments.Core.Module;
 using Agilent.ModularInstruments.Trigger;
 
 namespace Agilent.ModularInstruments.Core
 {
-    /// <summary>
-    /// The production service of a module: registers, analog bus, FPGA, software latches,
-    /// recording, driver log, boards, file system, triggers, licences and key/value settings.
-    /// </summary>
     public interface IModuleService
     {
         string GetRegisterNames(string GroupName);

@@ -1,3 +1,7 @@
+/*
+ * Defines the contract of a bit field: a run of bits in a register's shadow value, read and
+ * written alone or through the whole register, and locked with it.
+ */
 namespace Agilent.ModularInstruments.Core.Register
 {
     public interface IBitField

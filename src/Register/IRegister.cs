@@ -1,3 +1,8 @@
+/*
+ * Defines the contract of a register: a shadow value of 32 or 64 bits at an offset, read from and
+ * written to the hardware through a register driver, with its bit fields, lock bits and group
+ * dirty bit.
+ */
 using Agilent.ModularInstruments.Core.Utility;
 
 namespace Agilent.ModularInstruments.Core.Register

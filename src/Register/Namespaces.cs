@@ -1,4 +1,6 @@
-// Namespaces that RegDef.cs imports and uses nothing from; declared so the imports resolve.
+/*
+ * Namespaces that RegDef.cs imports and uses nothing from; declared so the imports resolve.
+ */
 namespace Agilent.ModularInstruments.Core.Interfaces { }
 namespace Agilent.ModularInstruments.Core.Interfaces.Core { }
 namespace Agilent.ModularInstruments.Core.Interfaces.Dsa { }

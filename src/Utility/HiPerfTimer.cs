@@ -1,23 +1,23 @@
 /*
- * Time stamps and elapsed times on the high-resolution Stopwatch counter, in seconds unless the
- * name says otherwise.
+ * Time stamps and elapsed times on the TimeBase counter, in seconds unless the name says
+ * otherwise.
  */
-using System.Diagnostics;
+using Agilent.ModularInstruments.Core.Utility.CodeTiming;
 
 namespace Agilent.ModularInstruments.Core.Utility
 {
     public static class HiPerfTimer
     {
-        private static long mMark = Stopwatch.GetTimestamp();
+        private static long mMark = TimeBase.TimeBaseCount;
 
         public static long TimeStamp
         {
-            get { return Stopwatch.GetTimestamp(); }
+            get { return TimeBase.TimeBaseCount; }
         }
 
         public static double ElapsedTime(long start, long stop)
         {
-            return (double)(stop - start) / Stopwatch.Frequency;
+            return (double)(stop - start) / TimeBase.TimeBaseFreq;
         }
 
         public static double ElapsedTime(long start)

@@ -1,3 +1,7 @@
+/*
+ * Defines the contract of an error queue: errors and warnings are added, taken out oldest first
+ * at or above a priority, and gathered from child logs.
+ */
 using System;
 
 namespace Agilent.ModularInstruments.Core.Utility

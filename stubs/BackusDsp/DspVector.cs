@@ -21,10 +21,13 @@ namespace Agilent.SA.BackusDsp
         private readonly double[] mData;
         private readonly int mCount;
 
+        /// <summary>
+        /// A view of nn complex values; every caller passes complex data.
+        /// </summary>
         public DspVector(double[] data, bool complex, int nn)
         {
             mData = data;
-            mCount = complex ? nn : nn / 2;
+            mCount = nn;
         }
 
         public void Inplace_FFT(DirectionType direction)

@@ -14,7 +14,7 @@ namespace Agilent.ModularInstruments.Common.IO
         /// <summary>
         /// The value GetSessionAttribute gives for each BAR's size attribute (0x3FFF0231 + bar).
         /// </summary>
-        public const int BarSize = 0x100000;
+        private const int BarSize = 0x100000;
 
         private const int AttributeBarSize = 0x3FFF0231;
         private static readonly IntPtr MappedBase = new IntPtr(0x10000000);

@@ -13,12 +13,9 @@ namespace Agilent.ModularInstruments.Common.IO
     {
         BAR0 = 11,
         BAR1 = 12,
-        BAR2 = 13,
         BAR3 = 14,
         PropBar0 = BAR0,
         PxiBar0 = BAR0,
-        PxiBar1 = BAR1,
-        PxiBar2 = BAR2,
         CarrierRegisters = BAR1
     }
 
@@ -39,13 +36,8 @@ namespace Agilent.ModularInstruments.Common.IO
 
     public class VisaException : Exception
     {
-        public VisaException(string message) : this(message, 0)
+        public VisaException(string message) : base(message)
         {
-        }
-
-        public VisaException(string message, int errorCode) : base(message)
-        {
-            ErrorCode = errorCode;
         }
 
         public int ErrorCode { get; private set; }

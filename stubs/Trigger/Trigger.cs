@@ -11,7 +11,6 @@ namespace Agilent.ModularInstruments.Trigger
     /// </summary>
     public enum LogicalTrigger
     {
-        [Description("Trig0")] Trig0 = 0,
         [Description("Trigger1")] Trigger1 = 1,
         [Description("Trigger2")] Trigger2 = 2,
         [Description("Trigger3")] Trigger3 = 3,
@@ -21,7 +20,6 @@ namespace Agilent.ModularInstruments.Trigger
         [Description("Trigger7")] Trigger7 = 7,
         [Description("Trigger1")] Trig1 = Trigger1,
         [Description("Trigger2")] Trig2 = Trigger2,
-        [Description("Trigger3")] Trig3 = Trigger3,
         [Description("CardToCardTrigger1")] CardToCardTrigger1 = Trigger3,
         [Description("CardToCardTrigger2")] CardToCardTrigger2 = Trigger4,
         [Description("CardToCardTrigger3")] CardToCardTrigger3 = Trigger5,

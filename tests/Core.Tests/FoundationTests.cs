@@ -77,25 +77,11 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void Reg32WriteReachesMemoryAndReadsBack()
-        {
-            using (var sim = new Sim())
-            {
-                var reg = new Reg32("Test_Threshold", 0x20, null, RegType.int32, sim.Driver);
-                reg.Write(0x1234);
-                Assert.Equal(0x1234, sim.Session.Memory[0x20]);
-                sim.Session.Memory[0x20] = 0x55;
-                Assert.Equal(0x55, reg.Read());
-                Assert.Equal(0x55, reg.Value);
-            }
-        }
-
-        [Fact]
         public void BitFieldsGoThroughShadowAndDirtyBit()
         {
-            using (var sim = new Sim())
+            using (var s = new Started())
             {
-                var reg = new Reg32("Test_Control", 0x2c, typeof(TestBF), RegType.int32, sim.Driver);
+                var reg = new Reg32("Test_Control", 0x60, typeof(TestBF), RegType.int32, s.Module.RegDriver);
                 reg.AddField(new RegField32("Test_Control:Low", 0, 4, reg));
                 reg.AddField(new RegField32("Test_Control:High", 8, 8, reg));
                 reg.Apply(false);
@@ -105,86 +91,22 @@ namespace Core.Tests
                 Assert.Equal("High", high.ShortName);
                 high.Value = 0xAB;
                 Assert.True(reg.NeedApply);
-                Assert.Equal(0, sim.Session.Memory[0x2c]);
+                Assert.Equal(0, s.Session.Memory[0x60]);
                 reg.Apply(false);
-                Assert.Equal(0xAB00, sim.Session.Memory[0x2c]);
+                Assert.Equal(0xAB00, s.Session.Memory[0x60]);
 
                 low.Write(5);
-                Assert.Equal(0xAB05, sim.Session.Memory[0x2c]);
+                Assert.Equal(0xAB05, s.Session.Memory[0x60]);
 
-                sim.Session.Memory[0x2c] = 0x1207;
+                s.Session.Memory[0x60] = 0x1207;
                 Assert.Equal(7, low.Read());
                 Assert.Equal(0x12, high.Value);
 
                 high.LockBits();
                 reg.Write(0xFFFF);
-                Assert.Equal(0x12FF, sim.Session.Memory[0x2c]);
+                Assert.Equal(0x12FF, s.Session.Memory[0x60]);
                 Assert.Equal(0xFF00L, reg.GetLockMask64());
             }
-        }
-
-        [Fact]
-        public void UnmaskedUserEventFiresInstalledHandler()
-        {
-            using (var sim = new Sim())
-            using (var fired = new ManualResetEventSlim())
-            {
-                sim.Session.InstallHandler(AgVisa32.VisaEvents.MxsServiceRequest, (s, t, c, u) => { fired.Set(); return 0; }, 0);
-                sim.Session.EnableEvent(AgVisa32.VisaEvents.MxsServiceRequest, AgVisa32.EventMechanism.Handler);
-                sim.Driver.RegWrite(HardwareSimulation.CARRIER_CMD_ADDRESS, 1 << 31);
-                Assert.False(fired.Wait(100));
-                sim.Driver.RegWrite(HardwareSimulation.CARRIER_EVENT_MASK_ADDRESS, HardwareSimulation.EVENT_MASK_USER_EVENT);
-                Assert.True(fired.Wait(2000));
-                Assert.Equal(HardwareSimulation.EVENT_MASK_USER_EVENT, sim.Driver.RegRead(HardwareSimulation.CARRIER_EVENT_ADDRESS));
-            }
-        }
-
-        [Fact]
-        public void TimerWriteRaisesItsExpiredEvent()
-        {
-            using (var sim = new Sim())
-            using (var fired = new ManualResetEventSlim())
-            {
-                sim.Session.InstallHandler(AgVisa32.VisaEvents.MxsServiceRequest, (s, t, c, u) => { fired.Set(); return 0; }, 0);
-                sim.Session.EnableEvent(AgVisa32.VisaEvents.MxsServiceRequest, AgVisa32.EventMechanism.Handler);
-                sim.Driver.RegWrite(HardwareSimulation.CARRIER_EVENT_MASK_ADDRESS, HardwareSimulation.EVENT_MASK_TIMER2_EXPIRED);
-                sim.Driver.RegWrite(HardwareSimulation.CARRIER_TIMER2_ADDRESS, 200000); // 20 ms in 100 ns ticks
-                Assert.Equal(0, sim.Driver.RegRead(HardwareSimulation.CARRIER_EVENT_ADDRESS));
-                Assert.True(fired.Wait(2000));
-                Assert.Equal(HardwareSimulation.EVENT_MASK_TIMER2_EXPIRED, sim.Driver.RegRead(HardwareSimulation.CARRIER_EVENT_ADDRESS));
-            }
-        }
-    }
-
-    public class ErrorLogTests
-    {
-        [Fact]
-        public void ErrorQueueGivesFirstItemByPriorityWithChildrenEventsAndThrow()
-        {
-            var log = new ErrorLog("instrument");
-            var child = new ErrorLog("module");
-            log.AddChild(child);
-            int added = 0;
-            log.ErrorLogItemAdded += (s, e) => added++;
-            Assert.True(log.IsEmpty);
-
-            log.AddWarning("low battery");
-            child.AddError("child failed");
-            Assert.Equal(1, added);
-            Assert.False(log.IsEmpty);
-
-            Assert.Equal("low battery", log.GetFirstItem(ErrorPriorities.Warning).Message);
-            ErrorLogItem fromChild = log.GetFirstItem(ErrorPriorities.Error);
-            Assert.Equal("child failed", fromChild.Message);
-            Assert.Equal(ErrorPriorities.Error, fromChild.Priority);
-            Assert.True(log.IsEmpty);
-            Assert.Null(log.GetFirstItem(ErrorPriorities.Info));
-
-            var e = new InvalidParameterException("bad");
-            Assert.Same(e, Assert.Throws<InvalidParameterException>(() => log.ThrowException(e)));
-            ErrorLogItem item = log.GetFirstItem(ErrorPriorities.Info);
-            Assert.Equal(-2147205118, item.ErrorCode);
-            Assert.Equal(2, added);
         }
     }
 

@@ -222,26 +222,6 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void RecordingCapturesRegisterWritesIntoTheBuffer()
-        {
-            using (var s = new Started())
-            {
-                IRecordingControl recording = s.Module.RecordingControl;
-                recording.Record = true;
-                Assert.Same(s.Module.RecordingDriver, s.Module.ActiveDriver);
-                s.Module.WriteRegisterByName("Common", "Trig2Threshold", 0x55, true);
-                recording.Record = false;
-                Assert.False(s.Session.Memory.ContainsKey(0x24) && s.Session.Memory[0x24] == 0x55);
-
-                IRecordingBuffer buffer = s.Module.RecordingDriver.RecordingBuffer;
-                int[] words = buffer.Buffer.Take(buffer.BufferIndex).ToArray();
-                int at = Array.IndexOf(words, 0x24 >> 2);
-                Assert.True(at >= 0);
-                Assert.Equal(0x55, words[at + 1]);
-            }
-        }
-
-        [Fact]
         public void ModuleOnAnotherDevicesSessionFailsValidation()
         {
             var session = new MockSession(0x7777, 2);

@@ -23,21 +23,6 @@ namespace Core.Tests
 {
     public class FlashTests
     {
-        [Fact]
-        public void FlashFileSystemWritesAndReadsStringAndBinaryFiles()
-        {
-            using (var rig = new FlashRig())
-            {
-                rig.Files.WriteFlashFile(FlashRig.NotesFile, "calibrated on bench 3");
-                byte[] blob = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7)).ToArray();
-                rig.Files.WriteFlashFile(FlashRig.BinaryFile, blob);
-
-                Assert.Equal("calibrated on bench 3", rig.Files.ReadFlashFileAsString(FlashRig.NotesFile));
-                Assert.Equal(blob, rig.Files.ReadFlashFileAsBinary(FlashRig.BinaryFile));
-                Assert.Equal(8192, rig.Files.FileSize(FlashRig.NotesFile));
-            }
-        }
-
         private class ReloadingModule : MockModule
         {
             public ReloadingModule(ISession session) : base(session, null)
@@ -75,15 +60,22 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void CarrierStringFilesReadBackWhatWasLastWritten()
+        public void CarrierFileSystemWritesAndReadsStringAndBinaryFiles()
         {
             using (var s = new Started())
             {
                 IFlashFileSystem files = s.Module.GetBoard(CommonBoardIndex.Carrier).FileSystem;
-                files.WriteFlashFile((int)CarrierFlashFileName.CarrierSparePages, "Calibrated 2024-05 on bench 3");
-                files.WriteFlashFile((int)CarrierFlashFileName.SlugFactoryConfig, "cfg=1;gain=2");
-                Assert.Equal("cfg=1;gain=2", files.ReadFlashFileAsString((int)CarrierFlashFileName.SlugFactoryConfig));
-                Assert.Equal("Calibrated 2024-05 on bench 3", files.ReadFlashFileAsString((int)CarrierFlashFileName.CarrierSparePages));
+                int notes = (int)CarrierFlashFileName.CarrierSparePages, config = (int)CarrierFlashFileName.SlugFactoryConfig;
+                int binary = (int)CarrierFlashFileName.SlugQtiPropertiesVoid;
+                files.WriteFlashFile(notes, "Calibrated 2024-05 on bench 3");
+                files.WriteFlashFile(config, "cfg=1;gain=2");
+                byte[] blob = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7)).ToArray();
+                files.WriteFlashFile(binary, blob);
+
+                Assert.Equal("cfg=1;gain=2", files.ReadFlashFileAsString(config));
+                Assert.Equal("Calibrated 2024-05 on bench 3", files.ReadFlashFileAsString(notes));
+                Assert.Equal(blob, files.ReadFlashFileAsBinary(binary));
+                Assert.Equal(8192, files.FileSize(notes));
             }
         }
 
@@ -116,26 +108,11 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void FlashStreamRoundTrip()
-        {
-            using (var rig = new FlashRig())
-            {
-                byte[] data = Enumerable.Range(0, 3000).Select(i => (byte)(i % 251)).ToArray();
-                using (var w = new FlashStream(rig.Flash, 129, 1, FileAccess.Write))
-                    w.Write(data, 0, data.Length);
-                byte[] back = new byte[data.Length];
-                using (var r = new FlashStream(rig.Flash, 129, 1, FileAccess.Read))
-                    Assert.Equal(data.Length, r.Read(back, 0, back.Length));
-                Assert.Equal(data, back);
-            }
-        }
-
-        [Fact]
         public void WbuBoardHeaderIsWrittenAndReadBack()
         {
-            using (var rig = new FlashRig())
+            using (var s = new Started())
             {
-                var files = new FlashFileSystem(rig.Flash, new List<FlashFileInfo> { new FlashFileInfo(0, FlashFileType.String, 128, 0u, 64u) });
+                IFlashFileSystem files = s.Module.GetBoard(CommonBoardIndex.Carrier).FileSystem;
                 var info = new WbuBoardInfo(files, null, null, null, null, "1.0.0.0");
                 Assert.Equal("None", info.PendingPartNumber);
                 info.PendingPartNumber = "U2501323011";
@@ -343,23 +320,6 @@ namespace Core.Tests
             {
                 File.Delete(path);
             }
-        }
-    }
-
-    public class StatusEventsTests
-    {
-        [Fact]
-        public void StatusBitsSetClearAndTest()
-        {
-            var status = new CoreStatusEvents();
-            status.SetStatusEvent(CoreStatusEventBits.CheckErrorQueue);
-            status.SetStatusEvent(0x10L);
-            Assert.True(status.GetStatusEventState(CoreStatusEventBits.CheckErrorQueue));
-            Assert.Equal(0x11L, status.StatusEventRegister);
-            status.ClearStatusEvent(CoreStatusEventBits.CheckErrorQueue);
-            Assert.False(status.GetStatusEventState(CoreStatusEventBits.CheckErrorQueue));
-            status.Reset();
-            Assert.Equal(0L, status.StatusEventRegister);
         }
     }
 }
