@@ -1,8 +1,8 @@
 /*
  * Wraps the high-resolution performance counter (Stopwatch) for CodeTimer and HiPerfTimer.
- * TimeBaseCount reads the counter on every call. TimeBaseFreq asks for the counter frequency, in counts per second, only
- * on first use and returns the cached value afterwards; dividing a difference of two counts by it
- * gives seconds.
+ * TimeBaseCount reads the counter on every call. TimeBaseFreq asks for the counter frequency, in
+ * counts per second, only on first use and returns the cached value afterwards; dividing a
+ * difference of two counts by it gives seconds.
  */
 using System.Diagnostics;
 
