@@ -66,11 +66,14 @@ namespace Agilent.ModularInstruments.Core.Module
         }
 
         /// <summary>
-        /// Writes every register's value to the hardware.
+        /// Writes every register's value to the hardware. The timers, written with a zero count,
+        /// expire at once, so the events latched meanwhile are cleared as the register set's
+        /// event initialisation clears them.
         /// </summary>
         public override void InitializeHardware()
         {
             CommonReg.ApplyAllRegs(ActiveDriver, true);
+            CommonReg.Event.Write(-1);
         }
 
         public override void ResetProperties()

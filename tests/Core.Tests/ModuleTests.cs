@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -125,6 +126,14 @@ namespace Core.Tests
             using (var s = new Started())
             {
                 var m = s.Module;
+                // Initialize leaves no event latched, so the first timer wait lasts its delay.
+                Assert.Equal(0, s.Session.Memory[0x460]);
+                m.SetEventMaskEnabled(ModuleEvent.Timer, true);
+                var watch = Stopwatch.StartNew();
+                m.GenerateEvent(ModuleEvent.Timer, 0.05);
+                Assert.True(m.WaitForEvent(ModuleEvent.Timer, 3000));
+                Assert.True(watch.ElapsedMilliseconds >= 45, watch.ElapsedMilliseconds + " ms");
+
                 m.SetEventMaskEnabled(ModuleEvent.UserEvent, true);
                 m.SetEventMaskEnabled(ModuleEvent.Timer2, true);
                 Assert.False(m.WaitForEvent(ModuleEvent.UserEvent, 50));
