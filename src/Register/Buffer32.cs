@@ -1,9 +1,11 @@
 /*
  * A window of 32-bit words in a BAR, moved in blocks through the register driver. It has no
- * shadow value: the register members that a buffer has no use for do nothing.
+ * shadow value: the register members that a buffer has no use for do nothing. Its block reads and
+ * writes are logged at Fine.
  */
 using System;
 using Agilent.ModularInstruments.Common.IO;
+using Agilent.ModularInstruments.Core.Utility.Log;
 
 namespace Agilent.ModularInstruments.Core.Register
 {
@@ -46,13 +48,18 @@ namespace Agilent.ModularInstruments.Core.Register
         public int[] Read(int words)
         {
             CheckSize(4 * words);
-            return mDriver.ArrayRead32(mBar, mAddr, words);
+            LogOperation(CommonCarrierLoggingEvent.OperationType.BufRd32s_beg, 4 * words);
+            int[] data = mDriver.ArrayRead32(mBar, mAddr, words);
+            LogOperation(CommonCarrierLoggingEvent.OperationType.BufRd32s_end, 4 * words);
+            return data;
         }
 
         public void Read(byte[] dest, int destIndex, int numBytes)
         {
             CheckSize(numBytes);
+            LogOperation(CommonCarrierLoggingEvent.OperationType.BufRd32s_beg, numBytes);
             byte[] data = mDriver.ArrayRead8(mBar, mAddr, numBytes);
+            LogOperation(CommonCarrierLoggingEvent.OperationType.BufRd32s_end, numBytes);
             Array.Copy(data, 0, dest, destIndex, numBytes);
         }
 
@@ -61,12 +68,15 @@ namespace Agilent.ModularInstruments.Core.Register
         /// </summary>
         public void ReadFifo(byte[] dest, int destIndex, int numBytes)
         {
+            LogOperation(CommonCarrierLoggingEvent.OperationType.BufRd32s_beg, numBytes);
             mDriver.ReadFifo(mBar, mAddr, numBytes, dest, destIndex);
+            LogOperation(CommonCarrierLoggingEvent.OperationType.BufRd32s_end, numBytes);
         }
 
         public void Write(byte[] data, int start, int numBytes)
         {
             CheckSize(mWriteOffset + numBytes);
+            LogOperation(CommonCarrierLoggingEvent.OperationType.BufWr32s, numBytes);
             mDriver.ArrayWrite(mBar, mAddr + mWriteOffset, data, start, numBytes);
         }
 

@@ -1,10 +1,11 @@
 /*
  * A 32-bit register: a shadow value that fields and callers change, written to the hardware
  * through the register driver on Apply (when dirty or forced) or Write. Locked bits keep their
- * value whatever is written.
+ * value whatever is written. Its hardware reads and writes are logged at Fine.
  */
 using System;
 using System.Collections.Generic;
+using Agilent.ModularInstruments.Core.Utility.Log;
 
 namespace Agilent.ModularInstruments.Core.Register
 {
@@ -72,6 +73,7 @@ namespace Agilent.ModularInstruments.Core.Register
         public int Read()
         {
             mValue = mDriver.RegRead(mOffset);
+            LogOperation(CommonCarrierLoggingEvent.OperationType.RegRd, mValue);
             return mValue;
         }
 
@@ -107,6 +109,7 @@ namespace Agilent.ModularInstruments.Core.Register
         {
             Value = value;
             (driver ?? mDriver).RegWrite(mOffset, mValue);
+            LogOperation(CommonCarrierLoggingEvent.OperationType.RegWr, mValue);
             NeedApply = false;
         }
 

@@ -424,6 +424,15 @@ namespace Agilent.ModularInstruments.Core.Register
 		#endregion
 		#endregion
 
+		/// <summary>
+		/// Logs a hardware access at Fine, tagged with this register or buffer.
+		/// </summary>
+		protected void LogOperation(CommonCarrierLoggingEvent.OperationType operation, object value)
+		{
+			if (mLogger.IsLoggingEnabledFor(LogLevel.Fine))
+				mLogger.LogAppend(new CommonCarrierLoggingEvent(LogLevel.Fine, value, this) { Operation = operation });
+		}
+
 		public bool NeedApply
 		{
 			get { return mDirty; }

@@ -23,22 +23,36 @@ namespace Core.Tests
         {
             ILogger root = LogManager.RootLogger;
             string prefix = Path.Combine(Path.GetTempPath(), "root" + Guid.NewGuid().ToString("N"));
-            try
+            using (var s = new Started())
             {
-                root.LoggingLevel = LogLevel.Finest;
-                root.LogAppend(new LoggingEvent(LogLevel.Info, "hello {0}", 42));
-                root.LogAppend(new LoggingEvent(LogLevel.Fine, "second"));
-                root.Flush(prefix);
-            }
-            finally
-            {
-                root.LoggingLevel = LogLevel.Off;
+                try
+                {
+                    s.Module.LoggingLevel = LogLevel.Fine;
+                    root.LogAppend(new LoggingEvent(LogLevel.Info, "hello {0}", 42));
+                    root.LogAppend(new LoggingEvent(LogLevel.Fine, "second"));
+                    s.Module.WriteField("Common", "Command", "CmdAbort", 1);
+                    s.Module.WriteRegisterByName("Common", "Timer2", 0x123, true);
+                    byte[] content = { 1, 2, 3, 4, 5 };
+                    s.Module.FileSystemWrite("log.bin", ref content);
+                    s.Module.FileSystemApply();
+                    s.Module.DriverLogPrint(prefix);
+                }
+                finally
+                {
+                    root.LoggingLevel = LogLevel.Off;
+                }
             }
             string file = Directory.GetFiles(Path.GetDirectoryName(prefix), Path.GetFileName(prefix) + "*.txt").Single();
             string[] lines = File.ReadAllLines(file);
             File.Delete(file);
             Assert.Contains(lines, l => l.StartsWith("[Info] - ") && l.EndsWith(" hello 42") && l.Contains(" s "));
             Assert.Contains(lines, l => l.StartsWith("[Fine] - ") && l.EndsWith(" second"));
+            // Register and buffer accesses are traced, each rendered for its tag.
+            Assert.Contains(lines, l => l.Contains(" SET Bitfield: ") && l.EndsWith(" M0001A_Command:CmdAbort"));
+            Assert.Contains(lines, l => l.Contains(" WRITE Reg: ") && l.EndsWith(" 291 |         0x00000123  0x0054 M0001A_Timer2"));
+            Assert.Contains(lines, l => l.Contains(" WRITE Buffer: ") && l.Contains(" Bytes:") && l.EndsWith(" M0001A_Flash"));
+            Assert.Contains(lines, l => l.Contains(" READ Buffer(32+): ") && l.Contains(" Bytes:"));
+            Assert.Contains(lines, l => l.Contains(" READ Buffer(32-): ") && l.Contains(" Bytes:"));
         }
 
         [Fact]

@@ -66,9 +66,10 @@ namespace Agilent.ModularInstruments.Core.Utility.Log
         {
             lock (mRenderers)
             {
-                // Returns the first renderer whose key type is the type or a base type or
-                // interface of it; with several matches, dictionary enumeration order decides
-                // which wins.
+                // The renderer of the type or its nearest base class wins, so a Buffer32 gets its
+                // own and not its base RegBase's; else the first whose key is an interface of it.
+                for (var type = forType; type != null; type = type.BaseType)
+                    if (mRenderers.TryGetValue(type, out renderer)) return true;
                 foreach (var item in mRenderers)
                 {
                     // Is the renderer (key type - either Type or parent Type) right for the message (forType) we have received?

@@ -64,27 +64,27 @@ namespace Agilent.ModularInstruments.Core.Utility.Log.Renderers
                 // Int16 is widened to int so negatives format as 32-bit hex, e.g. -1 gives
                 // 0xFFFFFFFF.
                 int val = (Int16) value;
-                var sHex = String.Format("0x{0:X}", val);
+                var sHex = String.Format("0x{0:X8}", val);
 
                 return String.Format(" {0,11} | {1,18:D} ", val, sHex);
             }
             if (value is Int32)
             {
                 var val = (Int32) value;
-                var sHex = String.Format("0x{0:X}", val);
+                var sHex = String.Format("0x{0:X8}", val);
 
                 return String.Format(" {0,11} | {1,18:D} ", val, sHex);
             }
             else if (value is Int64)
             {
                 b = (Int64) value;
-                var sHex = String.Format("0x{0:X}", b);
+                var sHex = String.Format("0x{0:X8}", b);
 
                 return String.Format(" {0,11} | {1,18:D} ", b, sHex);
             }
             else if (Int64.TryParse(value.ToString(), out b))
             {
-                var sHex = String.Format("0x{0:X}", b);
+                var sHex = String.Format("0x{0:X8}", b);
 
                 return String.Format(" {0,11} | {1,18:D} ", b, sHex);
             }
