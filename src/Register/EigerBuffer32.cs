@@ -33,13 +33,7 @@ namespace Agilent.ModularInstruments.Core.Register
                 throw new ApplicationException(REQUESTED_SIZE_TOO_LARGE);
             }
 
-            if (mLogger.IsLoggingEnabledFor(LogLevel.Fine))
-            {
-                mLogger.LogAppend(new CommonCarrierLoggingEvent(LogLevel.Fine, length, this)
-                {
-                    Operation = CommonCarrierLoggingEvent.OperationType.BufWr8s
-                });
-            }
+            LogOperation(CommonCarrierLoggingEvent.OperationType.BufWr8s, length);
 
             int addressStart = mAddr;
             int addressFifo = mAddr + 4;
