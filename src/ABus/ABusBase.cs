@@ -912,10 +912,15 @@ namespace Agilent.ModularInstruments.Core.ABus
                     }
                 }
             }
+            catch (Exception e)
+            {
+                mCachedCaptureException = e;
+                throw;
+            }
             finally
             {
-                // The bus is released even if reading or scaling fails. The exception still
-                // propagates, and the caller stores it for the next reader.
+                // The bus is released even if reading or scaling fails. The exception is stored
+                // for the next reader before the release, and it still propagates.
                 ReleaseABus();
             }
         }
