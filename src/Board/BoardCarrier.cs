@@ -94,7 +94,12 @@ namespace Agilent.ModularInstruments.Core.Board
 
           // Drops the first two characters of the enum name and lowercases the rest, so it can be
           // matched against the part name in the .bit header.
-          FpgaModel = this.FpgaDeviceID.ToString();
+          try {
+            FpgaModel = this.FpgaDeviceID.ToString();
+          } catch {
+            bitFileReader.Close();
+            throw;
+          }
           FpgaModel = FpgaModel.Substring(2);
           FpgaModel = FpgaModel.ToLower();
       
@@ -117,7 +122,13 @@ namespace Agilent.ModularInstruments.Core.Board
 
           // Needs FpgaVersion to be in "major.minor..." form; "undefined" would make Convert
           // throw.
-          int currentFpgaMajorVersion = Convert.ToInt32(BoardInfo.FpgaVersion.Split('.')[0]); 
+          int currentFpgaMajorVersion;
+          try {
+            currentFpgaMajorVersion = Convert.ToInt32(BoardInfo.FpgaVersion.Split('.')[0]);
+          } catch {
+            bitFileReader.Close();
+            throw;
+          }
           bool programAllFiles = true;
           if (BoardInfo is WbuBoardInfo)
           {
