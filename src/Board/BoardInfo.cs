@@ -26,7 +26,8 @@ namespace Agilent.ModularInstruments.Core.Board
             mFieldMajor = FieldMajor;
             mFieldMinor = FieldMinor;
             mFieldRev = FieldRev;
-            mFieldRev.Read(); // this register has sticky bits and needs to be read before any other reads.
+            if (mFieldRev != null)
+                mFieldRev.Read(); // this register has sticky bits and needs to be read before any other reads.
             mMinimumFpgaVersion = minimumFpgaVersion;
             // Sets the Pending values from flash, so the constructor reads the flash files.
             Clear();
