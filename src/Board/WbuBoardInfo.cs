@@ -38,6 +38,10 @@ namespace Agilent.ModularInstruments.Core.Board
         /// reads flash again.
         /// </summary>
         private bool mHeaderValid;
+        /// <summary>
+        /// Set once the "None" fallback values have been staged for a header that is not written.
+        /// </summary>
+        private bool mFallbackLoaded;
 
         #endregion
 
@@ -146,6 +150,9 @@ namespace Agilent.ModularInstruments.Core.Board
             bool headerIsUnwritten = ((sum != 0) || allFf);
             if (headerIsUnwritten)
             {
+                if (mFallbackLoaded)
+                    return;
+                mFallbackLoaded = true;
                 // The flash information does not or can not be read.
                 // Fill the non-discoverable information manually.
                 // If serial number does not have proper length it may be a new carrier never inspected 
