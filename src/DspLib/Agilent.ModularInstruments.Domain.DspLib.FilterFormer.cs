@@ -553,7 +553,7 @@ namespace Agilent.ModularInstruments.Core.DspLib
                     mm = big;
                     es = 3;
                 }
-                else if (--es < 3) break;
+                else if (--es <= 0) break;
                 indx = new int[n];
                 // The system is solved in place, so dlk becomes the Newton step after this call.
                 Dsp.Ludcmp(yff, n, indx, out d);
