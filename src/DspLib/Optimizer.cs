@@ -241,16 +241,29 @@ namespace Agilent.ModularInstruments.Core.DspLib
                     iter = 0;
                 }
                 else if (ytry >= y[inhi]) {
+                    double ysave = y[ihi];
                     // then we try just contracting the distance
                     // &  this doesn't end our loop - but will definitely shrink our volume
                     ytry = amotry(ref p, ref y, ref psum, ndim, funk, constants, ihi, 0.7);
+                    if (ytry >= ysave)
+                    {
+                        // contraction did not help, so shrink every vertex halfway toward the best point
+                        double[] pt = new double[ndim];
+                        for (i = 0; i < mpts; i++)
+                        {
+                            if (i == ilo) continue;
+                            for (int j = 0; j < ndim; j++) pt[j] = p[i, j] = 0.5 * (p[i, j] + p[ilo, j]);
+                            y[i] = funk(pt, constants);
+                        }
+                    }
                 }
             } // continue until we get above target
 
             // exit with point 0 the low point, and the other comfortably larger.
+            ilo = 0;
+            for (i = 1; i < mpts; i++) if (y[i] < y[ilo]) ilo = i;
             SWAP(ref y[0], ref y[ilo]);
-            // The swap uses the ilo of the last scan; a contraction after that scan is not
-            // re-ranked.
+            // The swap uses the ilo found by re-ranking all vertices after the loop.
             for (i = 0; i < ndim; i++) 
                 SWAP(ref p[0, i], ref p[ilo, i]);
         }
