@@ -277,10 +277,10 @@ namespace Agilent.ModularInstruments.Core.DspLib
             Dsp.ZrootsHqr(Coef, m - 1, zx); // Find roots.
             int k = m;
             for (int n = 1; n < m; n++) // Eliminate zeros.
-                if (zx[n].re < 0.0) k--;
+                if (zx[n].re == 0.0 && zx[n].im == 0.0) k--;
             Complex[] r = new Complex[k];
             for (int j = k = 1; j < m; j++)
-                if (zx[j].re >= 0.0) r[k++] = zx[j];
+                if (zx[j].re != 0.0 || zx[j].im != 0.0) r[k++] = zx[j];
             r[0] = new Complex(Coef[m - 1], 0); // Leading coefficient.
             return r;
         }

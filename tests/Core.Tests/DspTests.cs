@@ -117,13 +117,13 @@ namespace Core.Tests
             Array.Sort(re);
             Assert.Equal(new[] { -2.0, -1.0, -0.5 + 10 * Math.Sqrt(4.75), -0.5 + 10 * Math.Sqrt(4.75) }, re, new RoundedComparer());
 
-            // Poly.Roots keeps only the roots with a non-negative real part: (x-1)(x-2)(x+3)
+            // Poly.Roots keeps the roots with a negative real part too: (x-1)(x-2)(x+3)
             Poly q = new Poly(3);
             q.Coef[0] = 6; q.Coef[1] = -7; q.Coef[2] = 0; q.Coef[3] = 1;
             Complex[] r = q.Roots();
-            Assert.Equal(3, r.Length);
+            Assert.Equal(4, r.Length);
             Assert.Equal(1, r[0].re);
-            Assert.Equal(3, r[1].re + r[2].re, 8);
+            Assert.Equal(new[] { -3.0, 1.0, 2.0 }, r.Skip(1).Select(x => Math.Round(x.re, 8)).OrderBy(x => x));
         }
 
         [Fact]
