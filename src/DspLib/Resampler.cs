@@ -18,11 +18,12 @@ namespace Agilent.ModularInstruments.Core.DspLib
         const int NTAB = 1408; // NSAMP * TLEN
         /// <summary>
         /// Shared by all instances and filled by whichever constructor runs first. The null check
-        /// is not synchronised.
+        /// and the filling run under mInitLock.
         /// </summary>
         static double[] mQ;
         static double[] mDq;
         static double[] mDdq;
+        static readonly object mInitLock = new object();
         const int NSAMP = 128;
 
         readonly Complex[] mCi;
@@ -33,7 +34,7 @@ namespace Agilent.ModularInstruments.Core.DspLib
             mS = new double[TLEN];
             mCi = new Complex[NTAP];
             mSi = new Complex[TLEN];
-            if (mQ == null) { // Initialize quadrature tables for cardinal function evaluation.
+            lock (mInitLock) if (mQ == null) { // Initialize quadrature tables for cardinal function evaluation.
                 int n = 0; // Cos Expansion Coefficients. j=[1]
                 double[] a = new double[] {  1.000000000000000, 1.599556258949100, 0.804957977599177, 0.240957757259377, 0.0378679179448809, 2.332863400174770e-3, 2.098406459858400e-5 };
 
