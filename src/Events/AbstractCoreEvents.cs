@@ -431,8 +431,8 @@ namespace Agilent.ModularInstruments.Core.Events
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread. It holds the configuration lock but not mLock, so
-        /// AddHandler and RemoveHandler for this event wait until the handlers finish.
+        /// Runs on a thread-pool thread. The handlers run with no lock held; the event is then
+        /// cleared and re-enabled under mLock and the configuration lock.
         /// </summary>
         protected void ServiceEventInBackground(object state)
         {
@@ -450,12 +450,18 @@ namespace Agilent.ModularInstruments.Core.Events
 
                 // Call the handlers. NOTE: handlers may be removed by the handler or other processes,
                 // so the Handlers lists are walked backwards.
+                List<EventHandler> workerHandlers;
                 lock (enabledEvent)
                 {
-                    for (int index = enabledEvent.WorkerHandlers.Count - 1; index >= 0; index--)
-                    {
-                        enabledEvent.WorkerHandlers[index]((object)this, enabledEvent.EventArgs);
-                    }
+                    workerHandlers = new List<EventHandler>(enabledEvent.WorkerHandlers);
+                }
+                for (int index = workerHandlers.Count - 1; index >= 0; index--)
+                {
+                    workerHandlers[index]((object)this, enabledEvent.EventArgs);
+                }
+                lock (mLock)
+                lock (enabledEvent)
+                {
 
                     // The event is cleared only after every worker handler has returned, so the
                     // source stays pending while handlers touch the hardware.
@@ -465,7 +471,7 @@ namespace Agilent.ModularInstruments.Core.Events
                     // This will be the last time we service the hardware before going back to normal interrupt handler mode
                     // Enabling here allows us to continue servicing interrupts after the last HW access.
                     // On the other hand, we don't clear it here after re-enabling it.. because another event might have happened.
-                    if (enabledEvent.AutoEnable)
+                    if (enabledEvent.AutoEnable && mEnabledEvents.Contains(enabledEvent))
                     {
                         if (mLogger.IsLoggingEnabledFor(LogLevel.Info))
                             mLogger.LogAppend(new LoggingEvent(LogLevel.Info, "EnableEvent {0}", enabledEvent.EventName));
