@@ -98,8 +98,13 @@ namespace Agilent.ModularInstruments.Core.FileSystem
                         else
                         {
                             byte[] buffer = new byte[header.mLength];
-                            // Reads the bytes after the header in a single Read call.
-                            mReadStream.Read(buffer, 0, buffer.Length);
+                            // Reads the bytes after the header until the buffer is full or the stream ends.
+                            int offset = 0;
+                            int bytesRead;
+                            while (offset < buffer.Length && (bytesRead = mReadStream.Read(buffer, offset, buffer.Length - offset)) > 0)
+                            {
+                                offset += bytesRead;
+                            }
 
                             MemoryStream memStream = new MemoryStream(buffer);
 
