@@ -109,7 +109,7 @@ namespace Agilent.ModularInstruments.Core.Flash
         {
             get
             {
-                return this.m_BlockCount2;
+                return this.m_FlashSize_Bytes;
             }
         }
 
