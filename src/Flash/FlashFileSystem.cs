@@ -148,8 +148,8 @@ namespace Agilent.ModularInstruments.Core.Flash
                     "attempt to write a String to a flash file that is not String.");
             }
 
-            // Checks the character count; ASCII encoding makes that one byte per character, but
-            // PadToEven can still add one byte past the limit.
+            // Checks the character count; ASCII encoding makes that one byte per character, and
+            // the padded length is checked again below.
             if (dataToWrite.Length > flashFileInfo.SizeInBytes)
             {
                 throw new ArgumentException("Data to write to flash exceeds max size of " + flashFileInfo.SizeInBytes + " bytes.");
@@ -161,6 +161,10 @@ namespace Agilent.ModularInstruments.Core.Flash
 
             byte[] b = encoding.GetBytes(dataToWrite);
             b = PadToEven(b);
+            if (b.Length > flashFileInfo.SizeInBytes)
+            {
+                throw new ArgumentException("Data to write to flash exceeds max size of " + flashFileInfo.SizeInBytes + " bytes.");
+            }
             flashFileInfo.SetDataToWrite(b);
 
             ReadUnchangedData(flashFileInfo.BlockNum);
@@ -198,6 +202,8 @@ namespace Agilent.ModularInstruments.Core.Flash
                 throw new Exception("Flash file to big. " + dataToWrite.Length);
             }
 
+            InitBlocksDataToWriteToNull(mFileList, flashFileInfo.BlockNum);
+
             flashFileInfo.SetDataToWrite(b);
 
             ReadUnchangedData(flashFileInfo.BlockNum);
@@ -222,7 +228,7 @@ namespace Agilent.ModularInstruments.Core.Flash
             flashReader.Read(data, 0, data.Length);
 
             // Find the index of the first End-Of-Text marker.
-            for (int index = (int)data.Length - 1; index > 0; --index)
+            for (int index = (int)data.Length - 1; index >= 0; --index)
             {
                 if (data[index] == (int)0)
                 {
