@@ -202,7 +202,7 @@ namespace Agilent.ModularInstruments.Core.Flash
         {
             uint previousBlockNum = this.currentBlockNum;
 
-            if (regionAddr > this.mAddrRegion_End)
+            if (regionAddr > this.mAddrRegion_End - this.mAddrRegion_Start)
             {
                 throw new ApplicationException("specified address is outside the flash memory region.");
             }
@@ -246,10 +246,11 @@ namespace Agilent.ModularInstruments.Core.Flash
             // see if we're past the block size transition
             if (regionAddr < this.mAddRegion_BlockSizeTransition)
             {
-                // we're before the block size transition, so use the small block size.
-                this.nextBlockAddr = regionAddr % this.mFlash.Block1Size;
+                // we're before the block size transition, so use the region's first block size.
+                uint firstBlockSize = (this.startBlock < this.mFlash.Block1Count) ? this.mFlash.Block1Size : this.mFlash.Block2Size;
+                this.nextBlockAddr = regionAddr % firstBlockSize;
                 // Before the transition the block number is relative to the region start.
-                this.currentBlockNum = (regionAddr - this.nextBlockAddr) / this.mFlash.Block1Size;
+                this.currentBlockNum = (regionAddr - this.nextBlockAddr) / firstBlockSize;
             }
             else
             {
@@ -258,11 +259,12 @@ namespace Agilent.ModularInstruments.Core.Flash
                 this.nextBlockAddr =
                     (regionAddr - this.mAddRegion_BlockSizeTransition) %
                     this.mFlash.Block2Size;
-                // After the transition the absolute number Block1Count is added, and the quotient
-                // includes the bytes before the transition, so this numbering does not line up
-                // with the numbering used before the transition.
+                // After the transition the count of region blocks before the transition is added,
+                // and the quotient counts only the bytes after the transition, so the numbering
+                // stays relative to the region start.
                 this.currentBlockNum =
-                    (regionAddr - this.nextBlockAddr) / this.mFlash.Block2Size + this.mBlockNum_BlockSizeTransition;
+                    (regionAddr - this.mAddRegion_BlockSizeTransition - this.nextBlockAddr) / this.mFlash.Block2Size +
+                    (this.mBlockNum_BlockSizeTransition - this.startBlock);
             }
         }
 
@@ -283,8 +285,8 @@ namespace Agilent.ModularInstruments.Core.Flash
                     return this.blocksInRegion * this.blockSize;
                 }
                 // the region crosses block size regions.
-                return ((this.mBlockNum_BlockSizeTransition * this.mFlash.Block1Size) +
-                        ((this.blocksInRegion - this.mBlockNum_BlockSizeTransition) * this.mFlash.Block2Size));
+                return (((this.mBlockNum_BlockSizeTransition - this.startBlock) * this.mFlash.Block1Size) +
+                        ((this.blocksInRegion - (this.mBlockNum_BlockSizeTransition - this.startBlock)) * this.mFlash.Block2Size));
             }
         }
 
@@ -304,7 +306,7 @@ namespace Agilent.ModularInstruments.Core.Flash
 
         public void ValidateRegionAddress(uint regionAddr)
         {
-            if (regionAddr > this.RegionEndAddr)
+            if (regionAddr > this.RegionEndAddr - this.RegionStartAddr)
             {
                 throw new Exception("address exceeds flash memory region size.");
             }
@@ -357,7 +359,7 @@ namespace Agilent.ModularInstruments.Core.Flash
                 this.currentBlockNum += 1;
 
                 // update the block size if necessary
-                if (this.currentBlockNum >= this.mBlockNum_BlockSizeTransition)
+                if (this.currentBlockNum + this.startBlock >= this.mBlockNum_BlockSizeTransition)
                 {
                     this.blockSize = this.mFlash.Block2Size;
                 }
@@ -370,18 +372,20 @@ namespace Agilent.ModularInstruments.Core.Flash
         public void UpdateBlockEraseTime(double newBlockEraseTime)
         {
             this.blockEraseTimeTotal_sec += newBlockEraseTime;
-            // The average is computed from blocksErased, which this class never increments, and
-            // the result is added to the previous value rather than replacing it.
-            this.blockEraseTimeAve_sec += (this.blockEraseTimeTotal_sec / this.blocksErased);
+            // Each call counts one erased block, and the average replaces the previous value.
+            this.blocksErased += 1;
+            this.blockEraseTimeAve_sec = (this.blockEraseTimeTotal_sec / this.blocksErased);
         }
 
         public void UpdateProgramTime(double newBytesProgrammedTime)
         {
             this.programTimeTotal_sec += newBytesProgrammedTime;
-            // Divides by an expression that mixes a region offset with an absolute start address;
-            // when the two are equal the divisor is zero, and with doubles that gives infinity or
-            // NaN rather than an exception.
-            this.programTimePerByte_sec = this.programTimeTotal_sec / (this.mAddrRegion_NextReadWrite - this.mAddrRegion_Start);
+            // Divides by the region offset, which is the number of bytes from the region start;
+            // an offset of zero leaves the previous value.
+            if (this.mAddrRegion_NextReadWrite > 0)
+            {
+                this.programTimePerByte_sec = this.programTimeTotal_sec / this.mAddrRegion_NextReadWrite;
+            }
         }
 
         private uint AddrFromBlock(uint block, AbstractFlash flash, bool bReturnEndBlockAddr)
