@@ -79,6 +79,7 @@ namespace Agilent.ModularInstruments.Core.Flash
                     }
                     else if (mFMR.NextRegionReadWriteAddr < oldFlashAddr)
                     {
+                        mFMR.SetRegionAddress((uint)oldFlashAddr);
                         throw new FlashStreamException("Write FlashStreams can't seek backwards from current position.");
                     }
                 }
