@@ -44,7 +44,7 @@ namespace Agilent.ModularInstruments.Core.Flash
                 // Write unaligned front portion to end of 512-bit boundary
                 // Ensures following write is multiple of 512 and 64-bit bnd.
                 mFlash.Verify32BitAlignment((uint)(mod64));
-                int bytesToWrite = 64 - mod64;
+                int bytesToWrite = System.Math.Min(64 - mod64, numBytes);
                 int bytesWritten = WriteWithErase(data, arrayIndex, bytesToWrite);
 
                 arrayIndex += bytesWritten;
