@@ -31,7 +31,16 @@ namespace Agilent.ModularInstruments.Core.Fpga
         protected void WriteBitFile(string filePath, DataSwapping dataSwapping, BitFileWriteProgressDelegate progressFunc, BitFileWriteFinishedDelegate writeFinishedFunc)
         {
             BinaryReader br = XilinxBitFile.OpenBitFileAsBinaryReader(filePath, true /* bDisplayErrorMessage */);
-            WriteBitFile(br, dataSwapping, progressFunc, writeFinishedFunc);
+            try
+            {
+                WriteBitFile(br, dataSwapping, progressFunc, writeFinishedFunc);
+            }
+            catch
+            {
+                if (br != null)
+                    br.Close();
+                throw;
+            }
         }
         protected void WriteBitFile(BinaryReader br, DataSwapping dataSwapping, BitFileWriteProgressDelegate progressFunc, BitFileWriteFinishedDelegate writeFinishedFunc)
         {
@@ -163,8 +172,7 @@ namespace Agilent.ModularInstruments.Core.Fpga
         }
         internal void ConfigFpga(string filePath, BitFileWriteProgressDelegate progressFunc, BitFileWriteFinishedDelegate writeFinishedFunc)
         {
-            BinaryReader br = XilinxBitFile.OpenBitFileAsBinaryReader(filePath, true /*bDisplayError */);
-            ConfigFpga(br, progressFunc, writeFinishedFunc);
+            WriteBitFile(filePath, DataSwapping.Endian32bitSwap, progressFunc, writeFinishedFunc);
         }
         #endregion
 
