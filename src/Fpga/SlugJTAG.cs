@@ -553,6 +553,7 @@ namespace Agilent.ModularInstruments.Core.Fpga
             if (fpgaDeviceID == null ||
                 String.Compare(config, 0, fpgaDeviceID, 0, fpgaDeviceID.Length, true) != 0)
             {
+                bitFile.Close();
                 throw new XilinxFpgaIDcodeNotRecognizedException(
                     string.Format("Fpga ID code: 0x{0:x} does not match file device type of {1}",
                         fpgaId,
