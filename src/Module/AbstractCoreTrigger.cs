@@ -183,9 +183,9 @@ namespace Agilent.ModularInstruments.Core.Module
 			
 			set
 			{
-				// A change to Enabled marks the TimeoutMode bit, not the Enabled bit. Hardware
-				// updates therefore follow that flag.
-				if(this.SetIfPropertyChanged(ref this.mEnabled, value, TriggerPropertyChanged.TimeoutMode))
+				// A change to Enabled marks the Enabled bit. Hardware updates therefore follow
+				// that flag.
+				if(this.SetIfPropertyChanged(ref this.mEnabled, value, TriggerPropertyChanged.Enabled))
 				{
 					if (value == true)
 					{
