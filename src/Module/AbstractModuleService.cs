@@ -463,16 +463,18 @@ namespace Agilent.ModularInstruments.Core.Module
 				{
 					// Enabling restores the level saved by the last disable, or Fine if no disable
 					// has happened yet since the type was loaded.
-					mLogger.LoggingLevel = mLogLevelMomento;
+					if (mLogger.LoggingLevel == LogLevel.Off)
+						mLogger.LoggingLevel = mLogLevelMomento;
 				}
 				else
 				{
 					// The current level has to be saved before it is overwritten with Off;
 					// swapping these two lines would save Off and a later enable would restore
 					// Off.
-					mLogLevelMomento = mLogger.LoggingLevel;
-					// Disabling twice in a row saves Off over the earlier level, so a following
-					// enable leaves logging off.
+					if (mLogger.LoggingLevel != LogLevel.Off)
+						mLogLevelMomento = mLogger.LoggingLevel;
+					// Disabling twice in a row keeps the earlier saved level, so a following
+					// enable restores it.
 					mLogger.LoggingLevel = LogLevel.Off;
 				}
 			}
