@@ -295,7 +295,7 @@ namespace Agilent.ModularInstruments.Core.Module
 
         new BitFieldDef(   25, 0,  0), //Change complete 
 
-        new BitFieldDef(   25, 0,  0), //Sweep Hold Enable
+        new BitFieldDef(   26, 0,  0), //Sweep Hold Enable
         new BitFieldDef(   27, 0,  0), // Amp side only
 
         new BitFieldDef(   28, 0,  0), // GPIB AD5V
