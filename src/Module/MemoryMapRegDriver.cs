@@ -431,7 +431,7 @@ namespace Agilent.ModularInstruments.Core.Module
             {
                 int[] trimmedData32 = new int[length];
                 this.ReadFifo(bar, barOffset, length, trimmedData32);
-                Buffer.BlockCopy(trimmedData32, 0, data, offset, (length * 4));
+                Buffer.BlockCopy(trimmedData32, 0, data, (offset * 4), (length * 4));
             }
         }
 
