@@ -361,9 +361,9 @@ namespace Agilent.ModularInstruments.Core.Recording
 				{
 					// Only the first command gets the stall bit, so the arb waits at its first
 					// instruction until it is resumed by a trigger.
-					mBuffer[i] |= STALL_BIT;
+					newBuf[destIndex] = STALL_BIT;
 				}
-				newBuf[destIndex] = mBuffer[i];
+				newBuf[destIndex] |= mBuffer[i];
 				newBuf[destIndex + 1] = mBuffer[i + 1];
 				// Peer forwarded writes are redirected to the arb embedded control forwarding
 				// register.
