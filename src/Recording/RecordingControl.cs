@@ -584,6 +584,7 @@ namespace Agilent.ModularInstruments.Core.Recording
 
 		private void SendWorkerThread(object o)
 		{
+			ThreadPriority originalPriority = Thread.CurrentThread.Priority;
 			try
 			{
 				mLogger.LogAppend(new LoggingEvent(LogLevel.Info, "+SendWorkerThread"));
@@ -724,6 +725,7 @@ namespace Agilent.ModularInstruments.Core.Recording
 			{
 				// Finished is always signalled, even after an abort or an exception, so
 				// WaitForWorker and the next Start are never left waiting.
+				Thread.CurrentThread.Priority = originalPriority;
 				mWorkerFinished.Set();
 				mLogger.LogAppend(new LoggingEvent(LogLevel.Info, "-SendWorkerThread"));
 			}
