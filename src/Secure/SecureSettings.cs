@@ -1753,7 +1753,7 @@ namespace Agilent.ModularInstruments.Core.Secure
                             }
                         }
                     }
-                    else if (!mValues.mAuthorizedSettings[key].Equals(rhs.mValues.mAuthorizedSettings[key]))
+                    else if (!Object.Equals(mValues.mAuthorizedSettings[key], rhs.mValues.mAuthorizedSettings[key]))
                     {
                         return false;
                     }
