@@ -89,9 +89,15 @@ namespace Agilent.ModularInstruments.Core.Utility.CodeTiming
         {
             if (Enabled)
                 StartSegment(name);
-            action.Invoke();
-            if (Enabled)
-                StopSegment(name);
+            try
+            {
+                action.Invoke();
+            }
+            finally
+            {
+                if (Enabled)
+                    StopSegment(name);
+            }
         }
         
         /// <summary>
