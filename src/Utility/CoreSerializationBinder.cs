@@ -91,9 +91,9 @@ namespace Agilent.ModularInstruments.Core.Utility
                 tmpAssemblyName = runTimeAssemblyName;
             }
 
-            // The test runs on the rewritten type name and is not anchored, so any Agilent
-            // namespace segment, and any name merely containing PersistedValues, binds here.
-            if (Regex.IsMatch(tmpTypeName, @"Agilent\..*\.PersistedValues", RegexOptions.IgnoreCase))
+            // The test runs on the rewritten type name and is anchored, so only a type named
+            // PersistedValues in any Agilent namespace segment binds here.
+            if (Regex.IsMatch(tmpTypeName, @"^Agilent\.[^\[\],]*\.PersistedValues$", RegexOptions.IgnoreCase))
             {
                 return typeof(PersistedValues);
             }
