@@ -326,7 +326,7 @@ namespace Agilent.ModularInstruments.Core.Utility
                                     // When error bits are present, sets the top event bit
                                     // (int.MinValue) and signals if that bit is unmasked.
                                     if (session.Memory.ContainsKey(CARRIER_ERROR_ADDRESS) &&
-                                        (session.Memory[CARRIER_ERROR_ADDRESS] & session.Memory[CARRIER_ERROR_ADDRESS]) != 0)
+                                        (session.Memory[CARRIER_ERROR_ADDRESS] & (int) val) != 0)
                                     {
                                         mShadowEvent |= int.MinValue;
                                         session.Memory[CARRIER_EVENT_ADDRESS] = mShadowEvent;
