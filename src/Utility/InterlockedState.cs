@@ -10,7 +10,7 @@ namespace Agilent.ModularInstruments.Core.Utility
     public class InterlockedState 
     {
         private readonly Object mLock = new Object();
-        private readonly ManualResetEvent mEvent = new ManualResetEvent(true);
+        private readonly ManualResetEvent mEvent = new ManualResetEvent(false);
 
         private bool mState;
 
