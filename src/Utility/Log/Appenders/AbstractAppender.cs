@@ -119,15 +119,15 @@ namespace Agilent.ModularInstruments.Core.Utility.Log.Appenders
         /// </summary>
         protected string RenderLoggingEvent(LoggingEvent logEvent)
         {
-            if (mWriter == null)
-            {
-                // Invariant culture keeps number formatting the same on every machine.
-                mWriter = new ResettableStringWriter(System.Globalization.CultureInfo.InvariantCulture);
-            }
-
             // Returns a copy via ToString, so the buffer can be reset on the next call.
-            lock (mWriter)
+            lock (this)
             {
+                if (mWriter == null)
+                {
+                    // Invariant culture keeps number formatting the same on every machine.
+                    mWriter = new ResettableStringWriter(System.Globalization.CultureInfo.InvariantCulture);
+                }
+
                 mWriter.Reset(BUFFER_MAX_CAPACITY, INTITIAL_BUFFER_SIZE);
 
                 RenderLoggingEvent(mWriter, logEvent);
