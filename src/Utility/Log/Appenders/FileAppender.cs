@@ -80,11 +80,15 @@ namespace Agilent.ModularInstruments.Core.Utility.Log.Appenders
 
         public override void Append(LoggingEvent logEvent)
         {
-            if (mStreamWriter != null)
+            var writer = mStreamWriter;
+            if (writer != null)
             {
-                lock (mStreamWriter)
+                lock (writer)
                 {
-                    this.RenderLoggingEvent(mStreamWriter, logEvent);
+                    if (writer.BaseStream.CanWrite)
+                    {
+                        this.RenderLoggingEvent(writer, logEvent);
+                    }
                 }
             }
         }
