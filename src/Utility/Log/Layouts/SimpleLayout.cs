@@ -17,7 +17,14 @@ namespace Agilent.ModularInstruments.Core.Utility.Log.Layouts
             writer.Write(String.Format("[{0}] - ", logEvent.Level.GetAttribute()));
             if (logEvent.Message is String)
             {
-                writer.Write(logEvent.Message as String, logEvent.Tag);
+                try
+                {
+                    writer.Write(logEvent.Message as String, logEvent.Tag);
+                }
+                catch (FormatException)
+                {
+                    writer.Write(logEvent.Message as String);
+                }
             }
             else
             {
