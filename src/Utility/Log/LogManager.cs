@@ -52,9 +52,12 @@ namespace Agilent.ModularInstruments.Core.Utility.Log
             // configured levels.
             set
             {
-                foreach (var logger in mLoggers.Values)
+                lock (mLoggers)
                 {
-                    logger.LoggingLevel = value ? LogLevel.Finest : LogLevel.Off;
+                    foreach (var logger in mLoggers.Values)
+                    {
+                        logger.LoggingLevel = value ? LogLevel.Finest : LogLevel.Off;
+                    }
                 }
             }
         }
@@ -98,7 +101,10 @@ namespace Agilent.ModularInstruments.Core.Utility.Log
         {
             ILogger result;
             // Unknown names fall back to the root logger rather than returning null.
-            return mLoggers.TryGetValue(name, out result) ? result : mLoggers[LoggerFactory.ROOT];
+            lock (mLoggers)
+            {
+                return mLoggers.TryGetValue(name, out result) ? result : mLoggers[LoggerFactory.ROOT];
+            }
         }
 
         /// <summary>
@@ -106,7 +112,7 @@ namespace Agilent.ModularInstruments.Core.Utility.Log
         /// </summary>
         public static ILogger RootLogger
         {
-            get { return mLoggers[LoggerFactory.ROOT]; }
+            get { lock (mLoggers) return mLoggers[LoggerFactory.ROOT]; }
         }
 
         /// <summary>
