@@ -92,20 +92,20 @@ namespace Agilent.ModularInstruments.Core.Utility
             sb.Append(mModuleModel).Append(',');
             sb.Append(mSerialNumber).Append(',');
             sb.Append(mParameter).Append(',');
-            // The description layout writes the text as the fifth column and, through AppendLine,
-            // ends the row with a line break that the numeric layout does not add.
+            // The description layout writes the text as the fifth column and, like the numeric
+            // layout, adds no line break at the end of the row.
             if (string.IsNullOrEmpty(mAlternateDescription))
             {
-                // Doubles are appended with the current culture's number formatting, as the
+                // Doubles are appended with invariant number formatting, as the
                 // temperature is below.
-                sb.Append(mLowerLimit).Append(',');
-                sb.Append(mUpperLimit).Append(',');
-                sb.Append(mMeasuredValue).Append(',');
-                sb.Append(double.IsNaN(mMeasuredTemperature) ? "N/A" : mMeasuredTemperature.ToString(CultureInfo.CurrentCulture));
+                sb.Append(mLowerLimit.ToString(CultureInfo.InvariantCulture)).Append(',');
+                sb.Append(mUpperLimit.ToString(CultureInfo.InvariantCulture)).Append(',');
+                sb.Append(mMeasuredValue.ToString(CultureInfo.InvariantCulture)).Append(',');
+                sb.Append(double.IsNaN(mMeasuredTemperature) ? "N/A" : mMeasuredTemperature.ToString(CultureInfo.InvariantCulture));
             }
             else
             {
-                sb.AppendLine(mAlternateDescription);
+                sb.Append(mAlternateDescription);
             }
             return sb.ToString();
         }
