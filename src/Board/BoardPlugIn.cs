@@ -107,8 +107,13 @@ namespace Agilent.ModularInstruments.Core.Board
                                      out buildDate, out bitFileLength);
           bitFileReader.BaseStream.Seek(0, SeekOrigin.Begin);
 
-          SlugJTAG.FpgaIDCode(ref FpgaModel);
-          FpgaModel = FpgaModel.Substring(2);
+          try {
+            SlugJTAG.FpgaIDCode(ref FpgaModel);
+            FpgaModel = FpgaModel.Substring(2);
+          } catch {
+            bitFileReader.Close();
+            throw;
+          }
           FpgaModel = FpgaModel.ToLower();
           
           // Unlike the carrier, a part-name mismatch only aborts when validate is set.
