@@ -1654,9 +1654,14 @@ namespace Agilent.ModularInstruments.Core.Module
 			get { return (mLogger.LoggingLevel != Agilent.ModularInstruments.Core.Utility.Log.LogLevel.Off); }
 			set
 			{
+				// Only a change between on and off moves the level, so enabling twice keeps the
+				// current level and disabling twice keeps the saved one.
 				if (value)
-					mLogger.LoggingLevel = mLogLevelMomento;
-				else
+				{
+					if (!DriverLogEnabled)
+						mLogger.LoggingLevel = mLogLevelMomento;
+				}
+				else if (DriverLogEnabled)
 				{
 					mLogLevelMomento = mLogger.LoggingLevel;
 					mLogger.LoggingLevel = Agilent.ModularInstruments.Core.Utility.Log.LogLevel.Off;
