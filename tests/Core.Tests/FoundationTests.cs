@@ -28,7 +28,13 @@ namespace Core.Tests
                 try
                 {
                     s.Module.LoggingLevel = LogLevel.Fine;
+                    // Disabled twice, the driver log comes back at the level it had.
+                    s.Module.DriverLogEnabled = false;
+                    s.Module.DriverLogEnabled = false;
+                    s.Module.DriverLogEnabled = true;
+                    Assert.Equal(LogLevel.Fine, s.Module.LoggingLevel);
                     root.LogAppend(new LoggingEvent(LogLevel.Info, "hello {0}", 42));
+                    root.LogAppend(new LoggingEvent(LogLevel.Info, "set {x}"));
                     root.LogAppend(new LoggingEvent(LogLevel.Fine, "second"));
                     s.Module.WriteField("Common", "Command", "CmdAbort", 1);
                     s.Module.WriteRegisterByName("Common", "Timer2", 0x123, true);
@@ -47,6 +53,7 @@ namespace Core.Tests
             File.Delete(file);
             Assert.Contains(lines, l => l.StartsWith("[Info] - ") && l.EndsWith(" hello 42") && l.Contains(" s "));
             Assert.Contains(lines, l => l.StartsWith("[Fine] - ") && l.EndsWith(" second"));
+            Assert.Contains(lines, l => l.StartsWith("[Info] - ") && l.EndsWith(" set {x}"));
             // Register and buffer accesses are traced, each rendered for its tag.
             Assert.Contains(lines, l => l.Contains(" SET Bitfield: ") && l.EndsWith(" M0001A_Command:CmdAbort"));
             Assert.Contains(lines, l => l.Contains(" WRITE Reg: ") && l.EndsWith(" 291 |         0x00000123  0x0054 M0001A_Timer2"));

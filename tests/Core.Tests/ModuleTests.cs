@@ -4,8 +4,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Agilent.ModularInstruments.Common.IO;
 using Agilent.ModularInstruments.Core;
+using Agilent.ModularInstruments.Core.Events;
 using Agilent.ModularInstruments.Core.Instrument;
 using Agilent.ModularInstruments.Core.Module;
 using Agilent.ModularInstruments.Core.Recording;
@@ -133,6 +135,17 @@ namespace Core.Tests
                 m.GenerateEvent(ModuleEvent.Timer, 0.05);
                 Assert.True(m.WaitForEvent(ModuleEvent.Timer, 3000));
                 Assert.True(watch.ElapsedMilliseconds >= 45, watch.ElapsedMilliseconds + " ms");
+
+                // A worker handler that removes itself leaves its event masked.
+                var events = (CommonCoreEvents)m.CoreEvents;
+                var ran = new ManualResetEventSlim();
+                EventHandler once = null;
+                once = (sender, e) => { events.UserEvent -= once; ran.Set(); };
+                events.UserEvent += once;
+                m.GenerateEvent(ModuleEvent.UserEvent, 0);
+                Assert.True(ran.Wait(2000));
+                Thread.Sleep(100);
+                Assert.Equal(0, s.Session.Memory[0x464] & 0x1000);
 
                 m.SetEventMaskEnabled(ModuleEvent.UserEvent, true);
                 m.SetEventMaskEnabled(ModuleEvent.Timer2, true);

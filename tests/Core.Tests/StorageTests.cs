@@ -17,6 +17,7 @@ using Agilent.ModularInstruments.Core.Recording;
 using Agilent.ModularInstruments.Core.Secure;
 using Agilent.ModularInstruments.Core.Status;
 using Agilent.ModularInstruments.Core.DspLib;
+using Agilent.ModularInstruments.Core.Utility;
 using Xunit;
 
 namespace Core.Tests
@@ -104,6 +105,15 @@ namespace Core.Tests
                 byte[] eight = { 1, 2, 3, 4, 5, 6, 7, 8 };
                 new FlashWriter(flash, (uint)block, 1).Write(1300, eight);
                 Assert.Equal(eight, reader.Read(1300, 8));
+
+                // A region from the last large block into the small ones: its size, and a place
+                // past the size transition, counted from the region's own start.
+                var across = new FlashStream(flash, (int)flash.Block1Count - 1, 2, FileAccess.Read);
+                Assert.Equal(flash.Block1Size + flash.Block2Size, across.Length);
+                across.Position = flash.Block1Size + 8;
+                byte[] past = new byte[8];
+                across.Read(past, 0, 8);
+                Assert.Equal(new FlashReader(flash, flash.Block1Count, 1).Read(8, 8), past);
             }
         }
 
@@ -121,6 +131,8 @@ namespace Core.Tests
                 info.PendingName = "CARRIER";
                 info.PendingHardwareRevision = 7;
                 info.PendingOptionFlags = 0x21;
+                // Reading the unwritten header keeps what is staged.
+                Assert.Null(info.PartNumber);
                 info.BoardWrite();
 
                 var reread = new WbuBoardInfo(files, null, null, null, null, "1.0.0.0");
@@ -262,6 +274,10 @@ namespace Core.Tests
             buffer.AppendAddressAndData(0x7004, 5);
             buffer.CloseRecording();
             used = buffer.BufferIndex;
+            // The arb header refuses the array write and leaves the recording itself unstalled.
+            int[] recorded = buffer.Buffer.Take(used).ToArray();
+            Assert.Throws<RecordingBufferException>(() => buffer.ConvertToArbEmbeddedControlStream());
+            Assert.Equal(recorded, buffer.Buffer.Take(used));
 
             var saved = new MemoryStream();
             buffer.Save(new BinaryWriter(saved));
