@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Globalization;
 using System.Collections.Generic;
 
 namespace Agilent.ModularInstruments.Core.SelfTest
@@ -53,10 +52,10 @@ namespace Agilent.ModularInstruments.Core.SelfTest
                 }
                 // Removes the trailing comma after the last item; an empty sequence gives "[]",
                 // and three slots 1, 2, 5 give "[1,2,5]".
-                representationString = representationString.TrimEnd(char.Parse(","));
+                representationString = representationString.TrimEnd(',');
             }
 
-            representationString += "]".ToString(CultureInfo.InvariantCulture);
+            representationString += "]";
             return representationString;
         }
     }
