@@ -20,19 +20,19 @@ namespace Agilent.ModularInstruments.Core.Secure
         public override Type BindToType(string assemblyName, string typeName)
         {
             Type typeToDeserialize = null;
-            Assembly ayes = System.Reflection.Assembly.GetExecutingAssembly();
+            Assembly executingAssembly = System.Reflection.Assembly.GetExecutingAssembly();
             string persistedValuesInterfaceName = "PersistedValues";
             if (typeName.Contains(persistedValuesInterfaceName))
             {
-                var ayesTypes = ayes.GetTypes();
+                var executingAssemblyTypes = executingAssembly.GetTypes();
                     
                 // The loop never breaks, so when several types match, the last one GetTypes
                 // returns is the one used.
-                foreach(Type ayesType in ayesTypes)
+                foreach(Type executingAssemblyType in executingAssemblyTypes)
                 {
-                    if(ayesType.FullName.Contains(persistedValuesInterfaceName))
+                    if(executingAssemblyType.FullName.Contains(persistedValuesInterfaceName))
                     {
-                        typeToDeserialize = ayesType;
+                        typeToDeserialize = executingAssemblyType;
                     }
                 }
             }
