@@ -448,8 +448,8 @@ namespace Agilent.ModularInstruments.Core.Events
                     mLogger.LogAppend(new LoggingEvent(LogLevel.Info, "+ServiceEventInBackground() {0}",
                                                         enabledEvent.EventName));
 
-                // Call the handlers. NOTE: handlers may be removed by the handler or other processes,
-                // so the Handlers lists are walked backwards.
+                // Call the handlers from a copy of the list, newest first: a handler may remove
+                // itself or others while the list is walked.
                 List<EventHandler> workerHandlers;
                 lock (enabledEvent)
                 {
