@@ -15,6 +15,22 @@ namespace Agilent.ModularInstruments.Core.Utility.Log.Layouts
         /// <param name="logEvent"></param>
         public abstract void Format(TextWriter writer, LoggingEvent logEvent);
 
+        /// <summary>
+        /// Writes a string message as a format string with Tag as its argument; a message whose
+        /// braces are not valid format items is written as it is.
+        /// </summary>
+        protected static void WriteMessage(TextWriter writer, LoggingEvent logEvent)
+        {
+            try
+            {
+                writer.Write(logEvent.Message as string, logEvent.Tag);
+            }
+            catch (System.FormatException)
+            {
+                writer.Write(logEvent.Message as string);
+            }
+        }
+
         internal virtual void Initialize(NameValueCollection properties)
         {
             // A missing Name becomes a default label; appenders look layouts up by the registered

@@ -36,16 +36,7 @@ namespace Agilent.ModularInstruments.Core.Utility.Log.Layouts
             {
                 writer.Write(GenerateTimeString(logEvent.Timestamp));
                 writer.Write(' ');
-                // Message is used as a format string with Tag as its argument; a message whose
-                // braces are not valid format items is written as it is.
-                try
-                {
-                    writer.Write(logEvent.Message as String, logEvent.Tag);
-                }
-                catch (FormatException)
-                {
-                    writer.Write(logEvent.Message as String);
-                }
+                WriteMessage(writer, logEvent);
             }
             else
             {

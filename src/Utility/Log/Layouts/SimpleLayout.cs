@@ -17,14 +17,7 @@ namespace Agilent.ModularInstruments.Core.Utility.Log.Layouts
             writer.Write(String.Format("[{0}] - ", logEvent.Level.GetAttribute()));
             if (logEvent.Message is String)
             {
-                try
-                {
-                    writer.Write(logEvent.Message as String, logEvent.Tag);
-                }
-                catch (FormatException)
-                {
-                    writer.Write(logEvent.Message as String);
-                }
+                WriteMessage(writer, logEvent);
             }
             else
             {
