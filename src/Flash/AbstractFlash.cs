@@ -205,14 +205,18 @@ namespace Agilent.ModularInstruments.Core.Flash
                 int maxDelay_mS, string exceptionString, DelayTime[] sleepArrayTimes)
         {
 
-            // The result is ignored. The error flag is read before and after the wait without
-            // being checked here.
+            // The error flag is peeked at before the wait, and checked after it.
             getError();  // to clear error...should be 0....peeks at error flag
             if (sleepDelay_mS == 0)
             {  /// DO NOT MOVE THIS CODE - IF THIS MAKES IT SLOW, AND THEN WE MAY WANT TO SET SLEEP DELAY TO ZERO!
-                // Returns at once if the operation already finished, skipping any sleep.
+                // Returns at once if the operation already finished, skipping any sleep; the
+                // error flag is still checked.
                 if (getBusy() == 0) // check if FPGA is done before doing anything useful
+                {
+                    if (getError() != 0)
+                        throw new System.ApplicationException(string.Format("{0}: {1}: flash error bit set", busyName, exceptionString));
                     return;
+                }
                 // until the sleep is on a 1 ms resolution, we can't have the sleep delay have different 
                 // values.  SO if it's 0, adn we can't do a zero delay, i can assign it a 1.
                 if (sleepArrayTimes != null)
@@ -260,7 +264,8 @@ namespace Agilent.ModularInstruments.Core.Flash
                     }
                 } while (getBusy() == 1);
             }
-            getError();
+            if (getError() != 0)
+                throw new System.ApplicationException(string.Format("{0}: {1}: flash error bit set", busyName, exceptionString));
         }
         #endregion Polling
 

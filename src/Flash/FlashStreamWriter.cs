@@ -43,7 +43,7 @@ namespace Agilent.ModularInstruments.Core.Flash
                    // If seeking from one block to another, then the old previous block was done writing.
                    // Lock the old block before switching blocks.  Often this is a No-op as users
                    // typically will lock all blocks anyway.
-                   mFlash.LockBlockAndWait(oldWriteAddress);
+                   mFlash.LockBlockAndWait((int)mFMR.GetFlashAbsoluteAddress((uint)oldWriteAddress));
             }
         }
     }

@@ -114,6 +114,19 @@ namespace Core.Tests
                 byte[] past = new byte[8];
                 across.Read(past, 0, 8);
                 Assert.Equal(new FlashReader(flash, flash.Block1Count, 1).Read(8, 8), past);
+
+                // Seeking a stream writer into its next block locks the block it leaves, at its
+                // flash address (the last flash command holds it).
+                var streamWriter = new FlashStreamWriter(flash, flash.Block1Count + 1, 2);
+                streamWriter.Write(eight);
+                streamWriter.Seek((int)flash.Block2Size);
+                uint left = flash.Block1Count * flash.Block1Size + flash.Block2Size + 8;
+                Assert.Equal(left, (uint)s.Session.Memory[0x3FC] & 0x0FFFFFFF);
+
+                // A write that the device flags with its error bit fails.
+                var flagged = new FlashStream(flash, block, 1, FileAccess.Write);
+                s.Session.Memory[0x460] |= int.MinValue;
+                Assert.Throws<ApplicationException>(() => flagged.Write(eight, 0, 8));
             }
         }
 
