@@ -1549,10 +1549,9 @@ namespace Agilent.ModularInstruments.Core.DspLib
 
 		        x1=x-Denom; 
                 if (x.re == x1.re && x.im == x1.im) return; /* Converged. */
-		        // j/MR is integer division: for j under 1000 the step is scaled by frac[0], which
-		        // is 0, so x does not move and only convergence can end those passes; from 1000 on
-		        // the full step is taken.
-		        if (j/MR != 0) 
+		        // Every MR-th pass takes a fractional step, frac[j/MR], to break a limit cycle; the
+		        // other passes take the full step.
+		        if (j%MR != 0) 
 			        x=x1; 
 		        else 
 			        x=x-frac[j/MR]*Denom;

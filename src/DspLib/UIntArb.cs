@@ -25,7 +25,7 @@ namespace Agilent.ModularInstruments.Core.DspLib
 
 		public static bool operator ==(UIntArb ua,UIntArb ub)
 		{
-			return ua.Equals(ub);
+			return ReferenceEquals(ua,ub) || (!ReferenceEquals(ua,null) && !ReferenceEquals(ub,null) && ua.Equals(ub));
 		}
 
 
@@ -54,7 +54,7 @@ namespace Agilent.ModularInstruments.Core.DspLib
 
 		public static bool operator !=(UIntArb ua,UIntArb ub)
 		{
-			return !ua.Equals(ub);
+			return !(ua==ub);
 		}
 
 
@@ -187,6 +187,8 @@ namespace Agilent.ModularInstruments.Core.DspLib
 			mu=uarb.mArray;
 			r=new ulong[Math.Max(1,mu.Length-shift/64)];
 			for(i=b=0;shift>=64;shift-=64,b++);
+			// A shift by all the stored bits or more leaves zero.
+			if(b>=mu.Length) return new UIntArb(0);
 
 			for(r[0]=mu[b]>>shift,i=1;i<r.Length;i++)
 			{
@@ -211,8 +213,8 @@ namespace Agilent.ModularInstruments.Core.DspLib
 
 		public UIntArb Clone()
 		{
-			// This passes the current array to the constructor rather than building a new one.
-			return new UIntArb(mArray);
+			// The copy gets its own array, so writing into either one leaves the other alone.
+			return new UIntArb((ulong[])mArray.Clone());
 		}
 
 		public UIntArb()

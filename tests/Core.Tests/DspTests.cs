@@ -124,6 +124,12 @@ namespace Core.Tests
             Assert.Equal(4, r.Length);
             Assert.Equal(1, r[0].re);
             Assert.Equal(new[] { -3.0, 1.0, 2.0 }, r.Skip(1).Select(x => Math.Round(x.re, 8)).OrderBy(x => x));
+
+            // Laguerre moves from its first pass: x^2 - 4 from 1 reaches 2 in a few passes.
+            Complex start = new Complex(1, 0);
+            Dsp.Laguerre(new[] { new Complex(-4, 0), new Complex(0, 0), new Complex(1, 0) }, 2, ref start, out int its);
+            Assert.Equal(2, start.re, 12);
+            Assert.True(its < 20, its.ToString());
         }
 
         [Fact]
@@ -220,6 +226,17 @@ namespace Core.Tests
             Assert.True(BinPoly.Mod((UIntArb)1 << 127, big) == (UIntArb)3);
             Assert.True(new UIntArb("0") == 0);
             Assert.Equal("0", new UIntArb("0").ToString());
+
+            // Shifting out every stored bit leaves zero, null compares without a throw, and a
+            // clone has its own words.
+            Assert.True(((UIntArb)5 >> 64) == 0);
+            Assert.True((big >> 200) == 0);
+            UIntArb none = null;
+            Assert.True(none == null);
+            Assert.True(big != null && null != big);
+            UIntArb copy = big.Clone();
+            copy.mArray[0] = 0;
+            Assert.Equal(3UL, big.mArray[0]);
         }
 
         [Fact]
