@@ -208,7 +208,7 @@ namespace Agilent.ModularInstruments.Core.Instrument
             this.mValidLastList = false;
             try
             {
-                using (var fileStream = new FileStream(filePath, FileMode.Open))
+                using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {
                     long fileLength = fileStream.Length;
                     using (var binaryReader = new BinaryReader(fileStream))
@@ -489,7 +489,8 @@ namespace Agilent.ModularInstruments.Core.Instrument
                 {
                     --lowerIndex;
                 }
-                upperIndex = lowerIndex + 1;
+                // At the last table point there is no point above, so both ends are that point.
+                upperIndex = Math.Min(lowerIndex + 1, this.mActivePowerTable.Count - 1);
                 double df = this.mActivePowerTable[upperIndex].Frequency - this.mActivePowerTable[lowerIndex].Frequency;
                 double df2 = frequency - this.mActivePowerTable[lowerIndex].Frequency;
                 if ((Math.Abs(df) < 1.0) || (Math.Abs(df2) < 1.0))
@@ -502,6 +503,13 @@ namespace Agilent.ModularInstruments.Core.Instrument
                         lastv1Index = lowerIndex;
                     }
                     flatness[i].re = P1;
+                    // The next frequency may lie past the next table point, so move on to its
+                    // segment here too.
+                    while ((lowerIndex + 2 < this.mActivePowerTable.Count) &&
+                           (this.mActivePowerTable[lowerIndex + 1].Frequency < frequency + frequencyStep))
+                    {
+                        ++lowerIndex;
+                    }
                     continue;
                 }
                 if (lowerIndex != lastv1Index)

@@ -397,6 +397,14 @@ namespace Core.Tests
             table.TableName = "flat";
             Assert.True(table.GetOffsetList(1e9, 0.5e9, 5, ref flatness));
             Assert.All((Complex[])flatness, c => Assert.Equal(1.0, c.re, 9));
+
+            // A step wider than the table spacing, from a point on the table, reads each later
+            // point from its own segment.
+            table.SetTable("wide", new[] { 1e9, 2e9, 3e9, 4e9, 5e9 }, new[] { 0.0, -6.0, -12.0, -6.0, 0.0 });
+            Assert.True(table.GetOffsetList(1e9, 2e9, 3, ref flatness));
+            Assert.Equal(new[] { 1 / quarter, 1.0, 1 / quarter }.Select(x => Math.Round(x, 9)), ((Complex[])flatness).Select(c => Math.Round(c.re, 9)));
+            // A one-point list at the last table point is that point.
+            Assert.True(table.GetOffsetList(5e9, 1e9, 1, ref flatness));
         }
     }
 }
