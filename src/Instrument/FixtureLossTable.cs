@@ -489,6 +489,13 @@ namespace Agilent.ModularInstruments.Core.Instrument
                 {
                     --lowerIndex;
                 }
+                // A hit above skips the advance at the end of the loop, so a step wider than the
+                // table spacing moves on to the segment of this frequency here.
+                while ((lowerIndex + 2 < this.mActivePowerTable.Count) &&
+                       (this.mActivePowerTable[lowerIndex + 1].Frequency < frequency))
+                {
+                    ++lowerIndex;
+                }
                 // At the last table point there is no point above, so both ends are that point.
                 upperIndex = Math.Min(lowerIndex + 1, this.mActivePowerTable.Count - 1);
                 double df = this.mActivePowerTable[upperIndex].Frequency - this.mActivePowerTable[lowerIndex].Frequency;
@@ -503,13 +510,6 @@ namespace Agilent.ModularInstruments.Core.Instrument
                         lastv1Index = lowerIndex;
                     }
                     flatness[i].re = P1;
-                    // The next frequency may lie past the next table point, so move on to its
-                    // segment here too.
-                    while ((lowerIndex + 2 < this.mActivePowerTable.Count) &&
-                           (this.mActivePowerTable[lowerIndex + 1].Frequency < frequency + frequencyStep))
-                    {
-                        ++lowerIndex;
-                    }
                     continue;
                 }
                 if (lowerIndex != lastv1Index)
